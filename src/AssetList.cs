@@ -1,0 +1,1 @@
+using System;using System.Collections.Generic;using System.Collections.ObjectModel;namespace WinLibrarian{    public class AssetList : ObservableCollection<Patch>    {        public AssetList() :             base()        {        }    }}
