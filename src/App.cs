@@ -781,7 +781,7 @@ namespace WinLibrarian
 
 			// Patch paste?
 			int idx = UseListIndex ? Math.Max (0,_LibDataset.GetFirstSelectedIndex()) : 0;
-			if (_LibDataset.PasteBuffer.Type == PasteClipBoard.ClipType.Patches)
+			if (_LibDataset.PasteBuffer.Type == CPasteBuffer.PasteType.PatchList)
 			{
 				// Can't add folders to device banks
 				if ( node is DeviceNode && !COpCheck.CheckFlashWriteOperation ( "paste patch",true) )

@@ -212,7 +212,7 @@ namespace WinLibrarian
                         ret = true;
                     }
                 } 
-                else if (PasteBuffer.Type == CPasteBuffer.PasteType.Patches) {
+                else if (PasteBuffer.Type == CPasteBuffer.PasteType.PatchList) {
                     if (n.CanAddContents) {
                         ret = true;
                     }

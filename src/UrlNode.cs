@@ -29,6 +29,32 @@ namespace WinLibrarian
 
         public override string GetClassKeyword() { return "Url"; }
 
+        public override void AddPatch(Patch p)
+        {
+            p.ParentId = Id;
+            Patches.Add(p);
+        }
+
+        public override void RemovePatchByIndex(int index)
+        {
+            if (index >= 0 && index < Patches.Count)
+            {
+                Patches.RemoveAt(index);
+            }
+        }
+
+        public override void RemovePatchByUid(uint uid)
+        {
+            for (int i = 0; i < Patches.Count; i++)
+            {
+                if (Patches[i].Uid == uid)
+                {
+                    Patches.RemoveAt(i);
+                    break;
+                }
+            }
+        }
+
         public override void UpdateMetadataFromSysex()
         {
             CopyToMetadataFromSysex();
