@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Xunit;
+
+namespace WinLibrarian.Tests
+{
+    /// <summary>
+    /// The shipped Resources files, read the way CreateAssetTree and LoadStaticData read them.
+    /// </summary>
+    public class StartTests
+    {
+        internal static XmlDocument LoadResource(string name)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Glob.Get().ResourceDirName, name));
+            return doc;
+        }
+
+        internal static List<AssetNode> BuildShippedTree()
+        {
+            SLDataManager sldm = new SLDataManager();
+            List<AssetNode> statics = new List<AssetNode>();
+            XmlNode sroot = sldm.FindNode(null, Glob.Get().XmlAssetGroupTag, LoadResource(Glob.Get().XmlStaticsFilename));
+            sldm.AddXmlElementToAssetTree(ref statics, null, (XmlElement)sroot, 0);
+            List<AssetNode> tree = new List<AssetNode>();
+            XmlNode aroot = sldm.FindNode(null, Glob.Get().XmlAssetGroupTag, LoadResource(Glob.Get().XmlAssetFilename));
+            sldm.AddXmlElementToAssetTree(ref tree, null, (XmlElement)aroot, 0);
+            sldm.MergeStaticsWithAssetTree(tree, statics);
+            return tree;
+        }
+
+        [Fact]
+        public void ShippedTemplateAndStaticsBuildTheTree()
+        {
+            List<AssetNode> tree = BuildShippedTree();
+
+            Assert.IsType<RootNode>(tree[0]);
+            Assert.DoesNotContain(tree, n => n is InsertPoint);
+
+            AssetNode factory = tree.Single(n => n is FactoryNode);
+            Assert.True(factory.NodeIsInsert);
+            Assert.IsType<ComputerNode>(factory.Parent);
+            Assert.Same(factory, factory.Parent.FirstChild);
+            Assert.Equal(2, factory.Depth);
+            Assert.True(factory.Locked);
+            List<AssetNode> factoryBanks = tree.Where(n => n.Parent == factory).ToList();
+            Assert.Equal(Glob.Get().NumBanksPerDevice, factoryBanks.Count);
+            Assert.All(factoryBanks, b => Assert.Equal(3, b.Depth));
+            Assert.All(factoryBanks, b => Assert.NotEmpty(b.Patches));
+
+            List<AssetNode> deviceBanks = tree.Where(n => n is DeviceNode).ToList();
+            Assert.Equal(new[] { 1, 2, 3, 4 }, deviceBanks.Select(b => b.GetBankno()));
+            Assert.IsType<SynthNode>(deviceBanks[0].Parent);
+
+            AssetNode grabber = tree.Single(n => n.IsGrabDepot);
+            Assert.IsType<GrabNode>(grabber);
+            AssetNode library = tree.Single(n => n is LibraryNode);
+            Assert.True(library.CanAddContents);
+            Assert.False(library.Locked);
+
+            CInteropDevice synth = new CInteropDevice(IntPtr.Zero);
+            foreach (Patch p in factoryBanks.SelectMany(b => b.Patches))
+            {
+                Assert.Equal(1, synth.IsValidPatchData(p.RawPatch, p.RawPatch.Length));
+                Assert.Equal(p.Name, synth.ExtractNameFromAsset(p.RawPatch));
+            }
+            byte[] init = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Glob.Get().ResourceDirName, Glob.Get().InitPatchSyxFileName));
+            Assert.Equal(1, synth.IsValidPatchData(init, init.Length));
+        }
+    }
+}
