@@ -338,7 +338,7 @@ namespace WinLibrarian
                         List<Patch> plist;
                         if (GetPatchListFromSysExFile(dlg.FileName, out plist) == true)
                         {
-                            if (!BankOverflowCheck(node, plist, _LibDataset.GetFirstSelectedIndex()))
+                            if (!BankOverflowCheck(node, plist, targetindex))
                                 return;
 
 
@@ -390,7 +390,7 @@ namespace WinLibrarian
 			if ( _LibDataset.CurrentAssetNode is DeviceNode && !COpCheck.CheckFlashWriteOperation ( "DropPatch",true) )
 				return;
 
-            if (!BankOverflowCheck(target, plist, _LibDataset.GetFirstSelectedIndex())) 
+            if (!BankOverflowCheck(target, plist, index)) 
                 return;
 
 			// Check for contents length
@@ -2481,6 +2481,8 @@ private FuState _FU_State = FuState.Start;
                         ceh.BankNo = bankno;
                         ceh.ProgNo = i;
                         ceh.Name = p.Name;
+                        ceh.Genre = p.GenIx;
+                        ceh.Category = p.CatIx;
                         ceh.SetDest(CSysExHelper.SysexDest.Flash);
                         ceh.SetControlDataInSysex();
                         Window1 win = this.MainWindow as Window1;

@@ -891,7 +891,7 @@ namespace WinLibrarian
             _CurrentActivePatch = p;
             if (p != null)
                 p.IsActivePatch = true;
-
+            MainWindow.SetActivePatchAdorner(p);
         }
         /// <summary>
         /// The root gets neither button. Deleting needs the parent to allow removal.
@@ -1224,6 +1224,9 @@ namespace WinLibrarian
             itm.Tag                        = node.Id;
             itm.HeaderText                 = node.Name;
             itm.Icon                       = Glob.Get().GetFolderIcon(node.GetIconType());
+            if (node.CanModify) {
+                itm.TreeEditEvent += this._MainWin._TreeEditEventCallback;
+            }
 
             if (parent.Items.Count == 0) {
                 parent.Items.Add(itm);

@@ -394,8 +394,9 @@ namespace WinLibrarian
                     Patch.SendToFlash(_TargetPatch, bankno, _TargetPatch.Index);
                 }
 
-                Window1 win = (Window1)Application.Current.MainWindow;
-                win.RefreshSortColumn();
+                // Commands run on their own thread; the window is only reached on the GUI thread.
+                Action refresh = () => ((Window1)Application.Current.MainWindow).RefreshSortColumn();
+                Application.Current.Dispatcher.Invoke(refresh);
             }
         }
 

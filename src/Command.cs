@@ -592,10 +592,8 @@ namespace WinLibrarian
 
         public override void Redo ()
         {
-            if (NewFolderCom != null)
-            {
-                NewFolderCom.Redo ();
-            }
+            // Execute again, so the new folder gets the cloned patches as well.
+            Execute ();
         }
 
         private AssetCollection _Dataset;
@@ -653,7 +651,6 @@ namespace WinLibrarian
             {
                 _Dataset.ReAttachAssetNode (_DeletedNode, _ParentId, _SiblingId);
             }
-            _DeletedNode = null;
         }
 
         public override void Redo ()
@@ -745,7 +742,7 @@ namespace WinLibrarian
             _TargetIndex = targetIndex < 0 ? 0 : targetIndex;
             if (target.Type == AssetType.Bank)
             {
-                _OverwritePatches = target.Patches;
+                _OverwritePatches = new List<Patch> (target.Patches);
             }
         }
 
@@ -1087,6 +1084,8 @@ namespace WinLibrarian
         {
             int i2 = _TargetIndex;
             int i = 0;
+            // Clones were added in drop order, one for each patch that came from a bank.
+            int clone = 0;
             foreach (Patch p in _DropPatchList)
             {
                 uint origparid = _OriginalParentIds[i];
@@ -1097,7 +1096,7 @@ namespace WinLibrarian
                 }
                 else if (origpar.Type == AssetType.Bank)
                 {
-                    _Target.RemovePatchByUid (_ClonedIds[i2]);
+                    _Target.RemovePatchByUid (_ClonedIds[clone++]);
                 }
                 else
                 {

@@ -2215,7 +2215,7 @@ namespace WinLibrarian
 					}
 					// else rearrange.. restricted to disallow folder - bank shuffle
 				}
-				else if (_ListViewDragSourceFolder.Type == AssetType.GrabNode)
+				else if (_ListViewDragSourceFolder.IsGrabDepot)
 				{
 					res = DragDropEffects.Move;  // ie. move-dump when not in same asset
 				}
@@ -2273,6 +2273,7 @@ namespace WinLibrarian
 				// for now only allow a single filename to be dragged in.
 				if ((FileNames.Count() == 1) && (FileNames[0].EndsWith(".syx")))
 				{
+					LibraryListView.AllowDrop = true;
 					SetDragEffect(ref e, DragDropEffects.Copy);
 				}
 			}
@@ -2338,6 +2339,26 @@ namespace WinLibrarian
 				(_ListViewAdorner as InsertionAdorner).Detach();
 			}
 			_ListViewAdorner = null;
+		}
+
+
+		/// <summary>
+		/// Marks the row of the patch the synth is playing, taking the mark off the previous row.
+		/// A patch with no row in the list gets no mark.
+		/// </summary>
+		public void SetActivePatchAdorner(Patch p)
+		{
+			if (_CurrentKeyboardAdorner != null)
+			{
+				_CurrentKeyboardAdorner.Detach();
+				_CurrentKeyboardAdorner = null;
+			}
+			ListViewItem row = (p == null) ? null : LibraryListView.ItemContainerGenerator.ContainerFromItem(p) as ListViewItem;
+			AdornerLayer layer = (row == null) ? null : AdornerLayer.GetAdornerLayer(row);
+			if (layer != null)
+			{
+				_CurrentKeyboardAdorner = new SyncedPatchAdorner(row, layer);
+			}
 		}
 
 
