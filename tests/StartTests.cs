@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WinLibrarian.Tests
 {
@@ -17,6 +20,22 @@ namespace WinLibrarian.Tests
             XmlDocument doc = new XmlDocument();
             doc.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Glob.Get().ResourceDirName, name));
             return doc;
+        }
+
+        /// <summary>
+        /// Fills the genre and category lists from the shipped statics once, as App.OnStartup
+        /// does through LoadStaticData.
+        /// </summary>
+        internal static void LoadShippedLists()
+        {
+            if (CGenre.Get.LCIS.Count > 0)
+                return;
+            SLDataManager sldm = new SLDataManager();
+            XmlDataDocument statics = new XmlDataDocument();
+            statics.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Glob.Get().ResourceDirName, Glob.Get().XmlStaticsFilename));
+            // The file-reading constructor shows its errors in a WPF message box, which Mono lacks.
+            typeof(SLDataManager).GetField("_xml_statics_data", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sldm, statics);
+            sldm.LoadStaticData(CGenre.Get.LCIS, CCategory.Get.LCIS);
         }
 
         internal static List<AssetNode> BuildShippedTree()
@@ -69,6 +88,38 @@ namespace WinLibrarian.Tests
             }
             byte[] init = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Glob.Get().ResourceDirName, Glob.Get().InitPatchSyxFileName));
             Assert.Equal(1, synth.IsValidPatchData(init, init.Length));
+        }
+
+        [Fact]
+        public void ShippedListsCoverEveryShippedPatch()
+        {
+            LoadShippedLists();
+            CInteropDevice synth = new CInteropDevice(IntPtr.Zero);
+            byte[] init = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Glob.Get().ResourceDirName, Glob.Get().InitPatchSyxFileName));
+            Assert.NotNull(CGenre.Get.Lookup(synth.ExtractGenreFromAsset(init)));
+            Assert.NotNull(CCategory.Get.Lookup(synth.ExtractCategoryFromAsset(init)));
+            foreach (Patch p in BuildShippedTree().SelectMany(n => n.Patches))
+            {
+                Assert.Equal(p.GenIx, synth.ExtractGenreFromAsset(p.RawPatch));
+                Assert.Equal(p.CatIx, synth.ExtractCategoryFromAsset(p.RawPatch));
+                Assert.NotNull(p.Genre);
+                Assert.NotNull(p.Category);
+            }
+        }
+
+        [Fact]
+        public void IndexedStringsKeepDeviceIndexApartFromListPosition()
+        {
+            CIndexedString cis = new CIndexedString("12 Warm Pad");
+            Assert.Equal(12, cis.I);
+            Assert.Equal("Warm Pad ", cis.S);
+
+            CGenCat list = new CGenCat { LCIS = new List<CIndexedString> { new CIndexedString("5 Pad"), new CIndexedString("9 Lead") } };
+            Assert.Equal(1, list.DisplayIndexOf("Lead "));
+            Assert.Equal(9, list.FunctionalIndexOf("Lead "));
+            Assert.Equal(-1, list.FunctionalIndexOf("Lead"));
+            Assert.Equal("Pad ", list.Lookup(5));
+            Assert.Null(list.Lookup(7));
         }
     }
 }
