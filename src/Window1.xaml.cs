@@ -2259,7 +2259,6 @@ namespace WinLibrarian
 		private void ListView_SetFileDropMode(AssetNode cas, object sender, DragEventArgs e)
 		{
 			// the simple cases...
-			LibraryListView.AllowDrop = false;
 			SetDragEffect(ref e, DragDropEffects.None);
 
 			// only allow SysEx into asset node capable of modifying contents
@@ -2273,7 +2272,6 @@ namespace WinLibrarian
 				// for now only allow a single filename to be dragged in.
 				if ((FileNames.Count() == 1) && (FileNames[0].EndsWith(".syx")))
 				{
-					LibraryListView.AllowDrop = true;
 					SetDragEffect(ref e, DragDropEffects.Copy);
 				}
 			}
