@@ -224,7 +224,7 @@ namespace WinLibrarian
 
         public string GenerateAboutString()
         {
-            return "MiniNova Librarian\n\nDevice: simulated synth (no hardware driver), " +
+            return "WinLibrarian\n\nDevice: simulated synth (no hardware driver), " +
                 NumBanks + " banks of " + NumProgs + " programs.";
         }
         #endregion
