@@ -33,9 +33,9 @@ namespace WinLibrarian
 
     public class CInteropDevice
     {
-        public const byte SysexStart = 0xF0;
-        public const byte SysexEnd = 0xF7;
-        public const byte ManufacturerId = 0x7D;
+        private const byte SysexStart = 0xF0;
+        private const byte SysexEnd = 0xF7;
+        private const byte ManufacturerId = 0x7D;
 
         private const int TypeOffset = 2;
         private const int ControlOffset = 3;
@@ -47,7 +47,7 @@ namespace WinLibrarian
         private const int GenreOffset = CategoryOffset + 1;
         private const int ParamOffset = GenreOffset + 1;
         private const int ParamCount = 32;
-        public const int PatchLength = ParamOffset + ParamCount + 1;
+        private const int PatchLength = ParamOffset + ParamCount + 1;
 
         private const int NumBanks = 4;
         private const int NumProgs = 128;
