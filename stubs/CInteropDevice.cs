@@ -55,7 +55,7 @@ namespace WinLibrarian
         private readonly object _Lock = new object();
         private bool _Connected = true;
         private bool _Protected = false;
-        private readonly byte[][,] _Banks = new byte[NumBanks][,];
+        private readonly byte[,][] _Slots = new byte[NumBanks, NumProgs][];
         private byte[] _EditBuffer;
         private int _CurrentBank = 1;
         private int _CurrentProg = 0;
@@ -77,13 +77,8 @@ namespace WinLibrarian
         {
             for (int b = 0; b < NumBanks; b++)
             {
-                _Banks[b] = new byte[NumProgs, PatchLength];
                 for (int p = 0; p < NumProgs; p++)
-                {
-                    byte[] patch = GeneratePatch(b + 1, p);
-                    for (int i = 0; i < PatchLength; i++)
-                        _Banks[b][p, i] = patch[i];
-                }
+                    _Slots[b, p] = GeneratePatch(b + 1, p);
             }
             _EditBuffer = GetSlot(_CurrentBank, _CurrentProg);
         }
@@ -111,16 +106,7 @@ namespace WinLibrarian
 
         private byte[] GetSlot(int bank, int prog)
         {
-            byte[] sysex = new byte[PatchLength];
-            for (int i = 0; i < PatchLength; i++)
-                sysex[i] = _Banks[bank - 1][prog, i];
-            return sysex;
-        }
-
-        private void SetSlot(int bank, int prog, byte[] sysex)
-        {
-            for (int i = 0; i < PatchLength; i++)
-                _Banks[bank - 1][prog, i] = sysex[i];
+            return (byte[])_Slots[bank - 1, prog].Clone();
         }
 
         private static bool IsValidMessage(byte[] data, int offset)
@@ -410,7 +396,7 @@ namespace WinLibrarian
             {
                 if (_Protected)
                     return;
-                SetSlot(bank, prog, sysex);
+                _Slots[bank - 1, prog] = (byte[])sysex.Clone();
             }
             SendChecksum(CalculateChecksumFromPatchSysex(sysex), bank, prog);
         }
