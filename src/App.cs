@@ -390,7 +390,7 @@ namespace WinLibrarian
 			if ( _LibDataset.CurrentAssetNode is DeviceNode && !COpCheck.CheckFlashWriteOperation ( "DropPatch",true) )
 				return;
 
-            if (!BankOverflowCheck(target, plist, index)) 
+            if (!BankOverflowCheck(target, plist, _LibDataset.GetFirstSelectedIndex())) 
                 return;
 
 			// Check for contents length
@@ -732,9 +732,10 @@ namespace WinLibrarian
             // Save the first selected index
             if (_LibDataset.VisualList.SelectedItems.Count > 0)
             {
-                // Captured before the delete, since the selection changes afterwards. Deleting
-                // from index 5 reselects index 4; deleting from index 0 reselects index 0.
-                int firstIndex = (_LibDataset.VisualList.SelectedItems[0] as Patch).Index;
+                // The list row, captured before the delete, since the selection changes
+                // afterwards. Deleting from row 5 reselects row 4; deleting from row 0 reselects
+                // row 0.
+                int firstIndex = _LibDataset.GetFirstSelectedIndex();
 
                 // Can't remove contents of device banks
                 if (_LibDataset.CanDeleteSelection() )
@@ -2806,7 +2807,8 @@ private FuState _FU_State = FuState.Start;
 
             if (node != null)
             {
-                if (CanDropOnNode(node, null, true))
+                // The patches are written from slot 0, so a bank takes the same size check.
+                if (CanDropOnNode(node, null, true) && BankOverflowCheck(node, plist, 0))
                 {
                     _CommandStack.ExecuteCommand(new ComDropPatches(ref plist, node, ref _LibDataset, 0,
 						System.Windows.Input.Keyboard.Modifiers == ModifierKeys.Control) );

@@ -519,6 +519,7 @@ namespace WinLibrarian
                 while (bank.Patches.Count < Glob.Get().NumProgsPerBank) { 
                     Patch pinit = CNullPatch.Clone();
                     pinit.Index = bank.Patches.Count;
+                    pinit.ParentId = bank.Id;
                    
                     // Pads here are built while DeviceBankNodes has just had this bank appended,
                     // so for a device bank the count equals its one-based bank number.

@@ -111,7 +111,7 @@ namespace WinLibrarian
 
         AssetNode _Parent;
 
-        static string _text = "change category";
+        static string _text = "change genre";
         public override string Text
         {
             get { return _text; }

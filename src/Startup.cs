@@ -19,9 +19,10 @@ namespace WinLibrarian
         try
         {
           // Set before Run, so only a caught BadImageFormatException loops back and reruns the
-          // app.
+          // app. The window is already the app's MainWindow; OnStartup shows it, and the upload
+          // mode keeps it hidden.
           ended = true;
-          app.Run(win);
+          app.Run();
         }
         catch (BadImageFormatException bife)
         {

@@ -99,6 +99,28 @@ namespace WinLibrarian
 			InitializeComponent();
 			CreateLibraryListContextMenu();
 			CreateLibraryTreeContextMenu();
+			LibraryListView.ItemContainerGenerator.StatusChanged += new EventHandler(LibraryListRowsGenerated);
+		}
+
+
+		/// <summary>
+		/// The list's rows are made again on each refresh, folder change and scroll, so the mark
+		/// of the patch the synth is playing is put back on its row each time.
+		/// </summary>
+		private void LibraryListRowsGenerated(object sender, EventArgs e)
+		{
+			if (LibraryListView.ItemContainerGenerator.Status != GeneratorStatus.ContainersGenerated)
+				return;
+			Patch active = null;
+			foreach (Patch p in LibraryListView.Items)
+			{
+				if (p.IsActivePatch)
+				{
+					active = p;
+					break;
+				}
+			}
+			SetActivePatchAdorner(active);
 		}
 
 
@@ -853,6 +875,8 @@ namespace WinLibrarian
 				// instead.
 				bool list = false;
 				bool tree = false;
+				// C, X and V follow the rules of the ribbon's Copy, Cut and Paste buttons.
+				bool comt = !_ControlApp.ComThreadActive;
 				if (ListViewHasFocus())
 				{
 					list = true;
@@ -874,6 +898,8 @@ namespace WinLibrarian
 					break;
 				case Key.C:
 					// copy selected.. either tree or list, as appropriate
+					if (!_ControlApp.CanCopySelection())
+						break;
 					if (tree)
 					{
 						_ControlApp.CopySelectedNode();
@@ -885,9 +911,12 @@ namespace WinLibrarian
 					break;
 				// Unlike the ribbon Paste, Ctrl+V passes true whichever control has focus.
 				case Key.V:
-					_ControlApp.Paste(true);	// target selected library member
+					if (comt && _ControlApp.CanPasteSelection())
+						_ControlApp.Paste(true);	// target selected library member
 					break;
 				case Key.X:
+					if (!comt || !_ControlApp.CanCopySelection())
+						break;
 					if (tree) // if tree has focus, cut tree item
 					{
 						_ControlApp.CutSelectedNode();
