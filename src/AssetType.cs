@@ -1,4 +1,4 @@
 namespace WinLibrarian
 {
-    public enum AssetType { Generic, Folder, Bank, Device, Url, GrabNode }
+    public enum AssetType { Generic, Folder, Bank, Device, Url }
 }
