@@ -29,10 +29,9 @@ namespace WinLibrarian
             cs.Close();
 
             // write to mem stream
-            // return mem stream as data
-            byte[] d = ms.GetBuffer();
-
-            //. for some reason the buffer doesn't end when the stream ends ...
+            // return mem stream as data; ToArray holds only the bytes written, where GetBuffer
+            // would add the unused capacity after them.
+            byte[] d = ms.ToArray();
 
             ms.Close();
             return d;
@@ -41,11 +40,11 @@ namespace WinLibrarian
         {
             MemoryStream msdata = new MemoryStream(data);
             DeflateStream cs = new DeflateStream(msdata, CompressionMode.Decompress, false);
-            byte[] buf = new byte[data.Length*2];
-
-            // One Read call fills the result, capped at twice the input, so 100 compressed bytes
-            // yield at most 200.
-            int i = cs.Read(buf, 0, buf.Length);
+            // The whole stream is read, whatever its ratio.
+            MemoryStream whole = new MemoryStream();
+            cs.CopyTo(whole);
+            byte[] buf = whole.GetBuffer();
+            int i = (int)whole.Length;
             cs.Close();
             msdata.Close();
 

@@ -45,7 +45,7 @@ namespace WinLibrarian
                 {
                     strm.Write(data, 0, data.Length);
                 }
-                byte[] buf = ms.GetBuffer();
+                byte[] buf = ms.ToArray();
                 ms.Close();
                 return buf;
             }
@@ -58,10 +58,12 @@ namespace WinLibrarian
             {
                 using (System.IO.Compression.DeflateStream strm = new DeflateStream(ms, System.IO.Compression.CompressionMode.Decompress, false))
                 {
-                    // Example: 100 input bytes give a 200-byte scratch buffer. Only the sz bytes
-                    // actually read are copied into the result.
-                    byte[] buf = new byte[data.Length * 2];
-                    int sz = strm.Read(buf, 0, buf.Length);
+                    // The whole stream is read, whatever its ratio. Only the sz bytes actually
+                    // read are copied into the result.
+                    System.IO.MemoryStream whole = new System.IO.MemoryStream();
+                    strm.CopyTo(whole);
+                    byte[] buf = whole.GetBuffer();
+                    int sz = (int)whole.Length;
                     strm.Close();
                     ms.Close();
                     byte[] retBuf = new byte[sz];

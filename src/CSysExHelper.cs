@@ -66,7 +66,7 @@ namespace WinLibrarian
                 
         public bool IsSingleProgDump {
             get {
-                return IsProgDump && _Control == 1 ;
+                return IsProgDump && _Control == 0 ;
             }
         }   // IsSingleProgDump
         

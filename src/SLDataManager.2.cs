@@ -43,14 +43,15 @@ namespace WinLibrarian
             
             try
             {
-                FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                if (fs == null)
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
-                    string err = "Failed to open asset file: " + filename;
-                    throw new Exception(err);
+                    if (fs == null)
+                    {
+                        string err = "Failed to open asset file: " + filename;
+                        throw new Exception(err);
+                    }
+                    doc.Load(fs);
                 }
-                doc.Load(fs);
-                fs.Close();
                 if (doc == null)
                 {
                     string err = "Error reading data from file: " + filename;
@@ -136,12 +137,13 @@ namespace WinLibrarian
         private bool TwoFilesDiffer(string fn1, string fn2)
         {
             HashAlgorithm md5 = HashAlgorithm.Create();
-            FileStream f1 = new FileStream(fn1, FileMode.Open);
-            FileStream f2 = new FileStream(fn2, FileMode.Open);
-            string hash1 = BitConverter.ToString(md5.ComputeHash(f1));
-            string hash2 = BitConverter.ToString(md5.ComputeHash(f2));
-            f1.Close();
-            f2.Close();
+            string hash1, hash2;
+            using (FileStream f1 = new FileStream(fn1, FileMode.Open))
+            using (FileStream f2 = new FileStream(fn2, FileMode.Open))
+            {
+                hash1 = BitConverter.ToString(md5.ComputeHash(f1));
+                hash2 = BitConverter.ToString(md5.ComputeHash(f2));
+            }
             return !(hash1 == hash2);
         }
 
@@ -176,15 +178,28 @@ namespace WinLibrarian
                     MessageBoxResult ans = MessageBox.Show(msg_txt, "MiniNova Librarian - session recovery dialog", msgbox_buts, MessageBoxImage.Exclamation, MessageBoxResult.Yes);
                     if (ans == MessageBoxResult.Yes)
                     {
+                        bool set_aside = false;
                         try
                         {
                             // File.Copy without overwrite fails on an existing target, so the
-                            // assets file is moved aside first. The checkpoint itself is kept.
+                            // assets file is moved aside first, over a ".tmp" that a failed
+                            // autosave left, and put back if the copy fails. The checkpoint
+                            // itself is kept.
+                            if (File.Exists(tmp_file))
+                            {
+                                File.Delete(tmp_file);
+                            }
                             File.Move(filename, tmp_file);
+                            set_aside = true;
                             File.Copy(ckp_file, filename);
                         }
                         catch
                         {
+                            if (set_aside)
+                            {
+                                File.Delete(filename);
+                                File.Move(tmp_file, filename);
+                            }
                             throw new Exception("MiniNova Libraian - session file recovery error");
                         }
                         // Reached only when the move and the copy both succeeded.
@@ -519,7 +534,9 @@ namespace WinLibrarian
                             node = new InsertPoint(name, parent, depth);
                             break;
                         default:
-                            break;
+                            // An unknown class is skipped, with its contents.
+                            child = child.NextSibling;
+                            continue;
                     }
 
                     // InnerText includes the text of nested elements; Url nodes use it as their
@@ -528,7 +545,7 @@ namespace WinLibrarian
                     
                     // Perm letters are case-insensitive and may come in any order. O, P, Q and
                     // unknown letters set no flag.
-                    string perms = GetXmlAttributeValue(attrs, "Perm");
+                    string perms = GetXmlAttributeValue(attrs, "Perm") ?? "";
                     perms = perms.ToUpper();
                     for (int p = 0; p < perms.Length; p++)
                     {
@@ -790,13 +807,14 @@ namespace WinLibrarian
             root.AppendChild(sets);
 
             // FileMode.Create truncates an existing file before the document is written.
-            FileStream fs = new FileStream(filename, FileMode.Create);
-            if (fs == null)
+            using (FileStream fs = new FileStream(filename, FileMode.Create))
             {
-                throw new Exception("Asset .nun file open failed");
+                if (fs == null)
+                {
+                    throw new Exception("Asset .nun file open failed");
+                }
+                doc.Save(fs);
             }
-            doc.Save(fs);
-            fs.Close();
         }
 
 

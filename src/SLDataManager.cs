@@ -35,14 +35,15 @@ namespace WinLibrarian
 
             try
             {
-                FileStream fStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                if (fStream == null)
+                using (FileStream fStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
-                    throw (new Exception("Failed to open asset file: " + filename));
-                }
+                    if (fStream == null)
+                    {
+                        throw (new Exception("Failed to open asset file: " + filename));
+                    }
 
-                new_doc.Load(fStream);
-                fStream.Close();
+                    new_doc.Load(fStream);
+                }
                 if (new_doc == null)
                 {
                     throw (new Exception("Error reading data from file: " + filename));
@@ -119,14 +120,13 @@ namespace WinLibrarian
             // The files count as different when their hashes differ; the same default algorithm
             // hashes both.
             HashAlgorithm hash = HashAlgorithm.Create();
-            FileStream fNew = new FileStream(fn1, FileMode.Open);
-            FileStream fOld = new FileStream(fn2, FileMode.Open);
-
-            string newHash = BitConverter.ToString(hash.ComputeHash(fNew));
-            string oldHash = BitConverter.ToString(hash.ComputeHash(fOld));
-
-            fNew.Close();
-            fOld.Close();
+            string newHash, oldHash;
+            using (FileStream fNew = new FileStream(fn1, FileMode.Open))
+            using (FileStream fOld = new FileStream(fn2, FileMode.Open))
+            {
+                newHash = BitConverter.ToString(hash.ComputeHash(fNew));
+                oldHash = BitConverter.ToString(hash.ComputeHash(fOld));
+            }
 
             return (newHash != oldHash);
         }
@@ -171,16 +171,27 @@ namespace WinLibrarian
                         result = MessageBox.Show(BoxText.ToString(), "MiniNova Librarian - session recovery dialog", btn, MessageBoxImage.Warning, MessageBoxResult.Yes);
                         if (result == MessageBoxResult.Yes)
                         {
+                            bool set_aside = false;
                             try
                             {
-                                // The session file is set aside as .tmp before the copy. If the
-                                // copy fails it remains there; it is deleted only after the
-                                // checkpoint is in place.
+                                // The session file is set aside as .tmp before the copy, over a
+                                // .tmp that a failed autosave left. If the copy fails it is put
+                                // back; it is deleted only after the checkpoint is in place.
+                                if (File.Exists(temp_filename))
+                                {
+                                    File.Delete(temp_filename);
+                                }
                                 File.Move(filename, temp_filename);
+                                set_aside = true;
                                 File.Copy(recoveryname, filename);
                             }
                             catch
                             {
+                                if (set_aside)
+                                {
+                                    File.Delete(filename);
+                                    File.Move(temp_filename, filename);
+                                }
                                 throw (new Exception("MiniNova Libraian - session file recovery error"));
                             }
                             File.Delete(temp_filename);
@@ -505,11 +516,11 @@ namespace WinLibrarian
                         case "InsertPoint":
                             node = new InsertPoint(name, parent, depth); break;
                         default:
-                            // name is not recognized
-                            break;
+                            // An unknown class is skipped, with its contents.
+                            continue;
                     }
                     node.Content = curr_node.InnerText;
-                    string perms = GetXmlAttributeValue(attrs, "Perm");
+                    string perms = GetXmlAttributeValue(attrs, "Perm") ?? "";
                     perms = perms.ToUpper();
                     for (var j = 0; j < perms.Length; j++)
                     {
@@ -740,14 +751,15 @@ namespace WinLibrarian
             application_xml.AppendChild(lib_xml);
 
             // FileMode.Create overwrites an existing file.
-            FileStream fStream = new FileStream(filename, FileMode.Create);
-            if (fStream == null)
+            using (FileStream fStream = new FileStream(filename, FileMode.Create))
             {
-                throw (new Exception("Asset .nun file open failed"));
-            }
+                if (fStream == null)
+                {
+                    throw (new Exception("Asset .nun file open failed"));
+                }
 
-            doc.Save(fStream);
-            fStream.Close();
+                doc.Save(fStream);
+            }
         }
 
         private string GetHtmlPageAsLine(string url)

@@ -59,6 +59,12 @@ namespace WinLibrarian.Tests
             Assert.True(flash.IsPatchData);
             Assert.Equal(2, flash.BankNo);
             Assert.Equal(5, flash.ProgNo);
+            Assert.True(flash.IsMultiProgDump);
+            Assert.False(flash.IsSingleProgDump);
+
+            helper.SetDest(CSysExHelper.SysexDest.Free);
+            helper.SetControlDataInSysex();
+            Assert.True(new CSysExHelper(ref sysex, ref synth).IsSingleProgDump);
 
             helper.SetDest(CSysExHelper.SysexDest.Ram);
             helper.SetControlDataInSysex();

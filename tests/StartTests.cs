@@ -91,6 +91,24 @@ namespace WinLibrarian.Tests
         }
 
         [Fact]
+        public void GroupsOfUnknownClassOrWithoutPermsLeaveTheRestOfTheTree()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<ASSET_SETS><ASSET_GROUP Class=\"Root\" Name=\"Root\">" +
+                "<ASSET_GROUP Class=\"Folder\" Name=\"No perms\" />" +
+                "<ASSET_GROUP Class=\"Unknown\" Name=\"Skipped\" Perm=\"\" />" +
+                "<ASSET_GROUP Class=\"Folder\" Name=\"Locked\" Perm=\"L\" /></ASSET_GROUP></ASSET_SETS>");
+            SLDataManager sldm = new SLDataManager();
+            List<AssetNode> tree = new List<AssetNode>();
+            sldm.AddXmlElementToAssetTree(ref tree, null, (XmlElement)sldm.FindNode(null, Glob.Get().XmlAssetGroupTag, doc), 0);
+
+            Assert.Equal(new[] { "Root", "No perms", "Locked" }, tree.Select(n => n.Name));
+            Assert.False(tree[1].Locked);
+            Assert.Same(tree[2], tree[1].Sibling);
+            Assert.True(tree[2].Locked);
+        }
+
+        [Fact]
         public void ShippedListsCoverEveryShippedPatch()
         {
             LoadShippedLists();
