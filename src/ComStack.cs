@@ -12,7 +12,7 @@ namespace WinLibrarian
 {
     /// <summary>
     /// Undo and redo history. Each command runs on its own new thread, and a mutex lets only one
-    /// run at a time.
+    /// run at a time; they run in the order they were started.
     /// </summary>
     public class ComStack
     {
@@ -25,6 +25,11 @@ namespace WinLibrarian
         /// that acquired it, so WaitOne and ReleaseMutex must stay together on the command thread.
         /// </summary>
         private static Mutex _CommandInterlock = new Mutex();
+        /// <summary>
+        /// The command threads in the order they were started. The mutex alone is not FIFO, so each
+        /// thread waits until it is at the head before taking it.
+        /// </summary>
+        private static Queue _CommandOrder = new Queue();
 
         private bool _command_active = false;
         public bool CommandActive
@@ -71,6 +76,11 @@ namespace WinLibrarian
 
             // The mutex is taken before the UI is blocked and released in finally after it is
             // unblocked. A command that throws still releases the mutex and restores the cursor.
+            lock (_CommandOrder)
+            {
+                while (_CommandOrder.Peek() != Thread.CurrentThread)
+                    Monitor.Wait(_CommandOrder);
+            }
             _CommandInterlock.WaitOne();
             BlockConcurrentAction(true);
             try
@@ -86,6 +96,11 @@ namespace WinLibrarian
             {
                 BlockConcurrentAction(false);
                 _CommandInterlock.ReleaseMutex();
+                lock (_CommandOrder)
+                {
+                    _CommandOrder.Dequeue();
+                    Monitor.PulseAll(_CommandOrder);
+                }
             }
         }
 
@@ -117,6 +132,8 @@ namespace WinLibrarian
             // caller's thread without waiting for the command to finish.
             Thread ComExecuteThread = new Thread(new
                 ParameterizedThreadStart(ExecTask));
+            lock (_CommandOrder)
+                _CommandOrder.Enqueue(ComExecuteThread);
             ComExecuteThread.Start(com);
 
             // Only undoable commands enter the history. A new one always empties the redo stack.
@@ -141,6 +158,8 @@ namespace WinLibrarian
                 // start undo processing thread
                 Thread undoThread = new
                     Thread(new ParameterizedThreadStart(UndoTask));
+                lock (_CommandOrder)
+                    _CommandOrder.Enqueue(undoThread);
                 undoThread.Start(com);
 
                 //	move onto redo stack
@@ -161,6 +180,8 @@ namespace WinLibrarian
                 // start redo processing thread
                 Thread redoThread = new
                     Thread(new ParameterizedThreadStart(RedoTask));
+                lock (_CommandOrder)
+                    _CommandOrder.Enqueue(redoThread);
                 redoThread.Start(com);
 
                 // move onto undo stack

@@ -338,7 +338,7 @@ namespace WinLibrarian
             // The target node is fixed here, so Execute and Redo paste into it even if the current
             // node changes later.
             _PasteNode = _Dataset.CurrentAssetNode;
-            int i2 = StartIndex;
+            int i2 = Math.Max (0, StartIndex);
             for (int i = 0; i < plist.Count; i++)
             {
                 Patch orig = plist[i];
@@ -708,7 +708,6 @@ namespace WinLibrarian
             {
                 _Dataset.ReAttachAssetNode (_DeletedNode, _ParentId, _SiblingId);
             }
-            _DeletedNode = null;
         }
 
         public override void Redo ()

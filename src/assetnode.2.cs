@@ -591,6 +591,11 @@ namespace WinLibrarian
 		/// Static, so commands from every ComStack instance share one lock.
 		/// </summary>
 		private static System.Threading.Mutex _CommandInterlock = new System.Threading.Mutex();
+		/// <summary>
+		/// The command workers in the order they were started. The mutex alone is not FIFO, so each
+		/// worker waits until it is at the head before taking it.
+		/// </summary>
+		private static System.Collections.Queue _CommandOrder = new System.Collections.Queue();
 
 		/// <summary>
 		/// Called from worker threads. BeginInvoke queues the change without making the worker wait
@@ -616,6 +621,11 @@ namespace WinLibrarian
 			Command c = comobj as Command;
 			// The mutex is taken and released on this same worker thread, as a Mutex requires. The
 			// finally block releases it even when the command throws.
+			lock (_CommandOrder)
+			{
+				while (_CommandOrder.Peek() != System.Threading.Thread.CurrentThread)
+					System.Threading.Monitor.Wait(_CommandOrder);
+			}
 			_CommandInterlock.WaitOne(); //serialise
 			BlockConcurrentAction(true);
 			try
@@ -639,6 +649,11 @@ namespace WinLibrarian
 			{
 				BlockConcurrentAction(false);
 				_CommandInterlock.ReleaseMutex(); //unserialise
+				lock (_CommandOrder)
+				{
+					_CommandOrder.Dequeue();
+					System.Threading.Monitor.PulseAll(_CommandOrder);
+				}
 			}
 		}
 
@@ -668,6 +683,8 @@ namespace WinLibrarian
 		public void ExecuteCommand(Command com)
 		{
 			System.Threading.Thread worker = new System.Threading.Thread(ExecTask);
+			lock (_CommandOrder)
+				_CommandOrder.Enqueue(worker);
 			worker.Start(com);
 
 			if (com is UndoableCommand)
@@ -692,6 +709,8 @@ namespace WinLibrarian
 			{
 				UndoableCommand com = _UndoStack.Pop() as UndoableCommand;
 				System.Threading.Thread worker = new System.Threading.Thread(UndoTask);
+				lock (_CommandOrder)
+					_CommandOrder.Enqueue(worker);
 				worker.Start(com);
 				_RedoStack.Push(com);
 				if (UndoStackChanged != null)
@@ -708,6 +727,8 @@ namespace WinLibrarian
 			{
 				UndoableCommand com = _RedoStack.Pop() as UndoableCommand;
 				System.Threading.Thread worker = new System.Threading.Thread(RedoTask);
+				lock (_CommandOrder)
+					_CommandOrder.Enqueue(worker);
 				worker.Start(com);
 				_UndoStack.Push(com);
 				if (UndoStackChanged != null)
