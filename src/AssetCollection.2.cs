@@ -487,7 +487,8 @@ namespace WinLibrarian
             
         }
         /// <summary>
-        /// The patch is added to Assets only when node is the current node.
+        /// The patch is added to Assets only when node is the current node, which a null node
+        /// means.
         /// </summary>
         public void AddAssetToAssetList(AssetNode node, Patch src)
         {
@@ -496,7 +497,7 @@ namespace WinLibrarian
             } else {
                 node.AddPatch(src);
             }
-            if (node == CurrentAssetNode) {
+            if (node == null || node == CurrentAssetNode) {
                 Assets.Add(src);
             }
         }
@@ -1227,6 +1228,11 @@ namespace WinLibrarian
             itm.Icon                       = Glob.Get().GetFolderIcon(node.GetIconType());
             if (node.CanModify) {
                 itm.TreeEditEvent += this._MainWin._TreeEditEventCallback;
+            }
+            string tooltip = node.Tooltip;
+            if (tooltip != null) {
+                itm.ToolTip = tooltip;
+                ToolTipService.SetInitialShowDelay(itm, Glob.Get().TreeTooltipDelay);
             }
 
             if (parent.Items.Count == 0) {

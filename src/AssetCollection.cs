@@ -382,7 +382,7 @@ namespace WinLibrarian
 			if (node == null) CurrentAssetNode.AddPatch(src);
 			else
 				node.AddPatch(src);
-			if(node == CurrentAssetNode) 
+			if(node == null || node == CurrentAssetNode) 
 				Assets.Add(src);
 		}
 		/// <summary>
@@ -937,6 +937,12 @@ namespace WinLibrarian
 			newItem.Tag = node.Id; ;
 			newItem.HeaderText = node.Name;
 			newItem.Icon = Glob.Get().GetFolderIcon(node.GetIconType());
+			if(node.CanModify) newItem.TreeEditEvent += _MainWin._TreeEditEventCallback;
+			string tip = node.Tooltip;
+			if (tip != null) {
+				newItem.ToolTip = tip;
+				ToolTipService.SetInitialShowDelay(newItem, Glob.Get().TreeTooltipDelay);
+			}
 			if (parent.Items.Count == 0) parent.Items.Add(newItem);
 			else {
 				if (SiblingId != 0) {

@@ -57,6 +57,10 @@ namespace WinLibrarian
                 _Timer.Tick += new EventHandler(Tick);
                 _Timer.Start();
             }
+            else
+            {
+                _ButSuspendMutex.Close();
+            }
         }
 
         public void Tick(object obj, EventArgs e)
@@ -68,6 +72,7 @@ namespace WinLibrarian
                 ButList[i].IsEnabled=true;
             }
             _ButSuspendMutex.ReleaseMutex();
+            _ButSuspendMutex.Close();
         }
     }
 }

@@ -57,9 +57,10 @@ namespace WinLibrarian
         /*------------------------------------------------------------*/
         public HelpDisplay(string banner, string text)
         {
-            // Reuses the shared window and sets only its title from banner.
+            // Reuses the shared window: banner is its title and text its help.
             HelpWin win = HelpWin.Get();
             win.Title = banner;
+            win.HelpTextBox.Text = text;
             win.Show();
         }
     }

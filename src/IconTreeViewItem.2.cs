@@ -129,12 +129,17 @@ namespace WinLibrarian
             get { return _icon_source; }
             set
             {
-                // A null icon shrinks the image and its margin to zero. A later non-null icon does
-                // not restore the 16x16 size or the margin.
+                // A null icon shrinks the image and its margin to zero. A later non-null icon
+                // restores the 16x16 size and the margin.
                 if (value == null)
                 {
                     _icon.Width = _icon.Height = 0;
                     _icon.Margin = new Thickness(0.0);
+                }
+                else
+                {
+                    _icon.Width = _icon.Height = 16;
+                    _icon.Margin = new Thickness(2);
                 }
                 _icon_source = value;
                 _icon.Source = _icon_source;

@@ -114,6 +114,11 @@ namespace WinLibrarian
 					_icon.Width = _icon.Height = 0;
 					_icon.Margin = new Thickness(0.0);
 				}
+				else
+				{
+					_icon.Width = _icon.Height = 16;
+					_icon.Margin = new Thickness(2.0);
+				}
 				_icon_source = value;
 				_icon.Source = _icon_source;
 			}
@@ -165,7 +170,7 @@ namespace WinLibrarian
 
 			TimeSpan delta_time = new TimeSpan(click_time.Ticks - _previous_click_time.Ticks);
 			_previous_click_time = click_time;
-			int delta_millis = delta_time.Milliseconds + (delta_time.Seconds * 1000);
+			double delta_millis = delta_time.TotalMilliseconds;
 			if (delta_millis > 500 && delta_millis < 1500)
 			{
 				if (TreeEditEvent != null)

@@ -1072,8 +1072,7 @@ namespace WinLibrarian
 
             if (item != null)
             {
-                // casset is dereferenced below without a null check, so a tree node must be
-                // selected whenever this menu opens.
+                // Without a selected tree node, Locate, Grab and Import stay disabled.
                 casset = _ControlApp.FindAssetByTag((uint)item.Tag);
             }
             EnableListMenuItem(LibraryListMenu, ListMenuId.Delete, 
@@ -1085,7 +1084,7 @@ namespace WinLibrarian
             bool LocateFlag = false;
             // Locate is offered only when one patch is selected under a non-terminal node and that
             // patch's parent is some other node.
-            if (selCount == 1 && casset.IsTerminal == false)
+            if (selCount == 1 && casset != null && casset.IsTerminal == false)
             {
                 Patch sp = LibraryListView.SelectedItem as Patch;
                 AssetNode sa = _ControlApp.FindAssetByTag(sp.ParentId); 
@@ -1101,10 +1100,10 @@ namespace WinLibrarian
             // Grab needs no more than one selected patch, a connected synth, an idle com thread,
             // and a node whose contents can change.
             EnableListMenuItem(LibraryListMenu, ListMenuId.Grab,
-                casset.CanModifyContents && LibraryListView.SelectedItems.Count < 2 &&
+                casset != null && casset.CanModifyContents && LibraryListView.SelectedItems.Count < 2 &&
                 _ControlApp.IsConnectedToDevice() && ComAvailable);
             EnableListMenuItem(LibraryListMenu, ListMenuId.ExportSysex, selCount > 0 && ComAvailable);
-            EnableListMenuItem(LibraryListMenu, ListMenuId.ImportSysex, casset.CanAddContents && ComAvailable);
+            EnableListMenuItem(LibraryListMenu, ListMenuId.ImportSysex, casset != null && casset.CanAddContents && ComAvailable);
 
             e.Handled = true;
         }
@@ -1685,7 +1684,7 @@ namespace WinLibrarian
             // The first click after start or reset compares against DateTime.MaxValue. That gives
             // a negative gap, so it can never count as a slow double click.
             TimeSpan gap = new TimeSpan(thisClick.Ticks - lastClick.Ticks);// in a convoluted way - this is subtraction
-            int milgap = gap.Seconds * 1000 + gap.Milliseconds;
+            double milgap = gap.TotalMilliseconds;
 
             // Treat as a slow double click if gap > 500 ms and less than 2 secs, on same object.
             if (milgap > 500 && milgap < 2000)
@@ -2097,7 +2096,6 @@ namespace WinLibrarian
 
         void ListView_SetFileDropMode(AssetNode cas, object sender, DragEventArgs e)
         {
-            LibraryListView.AllowDrop = false; // kills dragging on borders onto lists
             SetDragEffect(ref e, DragDropEffects.None); 
             
             // assume we copy and check it is valid on drag
@@ -2358,6 +2356,7 @@ namespace WinLibrarian
                     _ControlApp.RenameNode(ca, _current_tree_edit_item.EditText);
                 }
                 _tree_edit_in_progress = false;
+                _current_tree_edit_item = null;
             }
         }
         public void TreeEditCallback(object sender, IconTreeViewItem.TreeEditArg arg)
@@ -2400,8 +2399,9 @@ namespace WinLibrarian
             object newValue = e.NewValue;
             IconTreeViewItem node = newValue as IconTreeViewItem;
             // Every IconTreeViewItem's Tag is the uint tag of its asset, and it is unboxed that
-            // way throughout.
-            _ControlApp.TreeSelectionChanged((uint)(node.Tag));
+            // way throughout. A cleared selection selects no asset.
+            if (node != null)
+                _ControlApp.TreeSelectionChanged((uint)(node.Tag));
             UpdateMenuStates();
         }
 
@@ -2449,8 +2449,7 @@ namespace WinLibrarian
 
         void LibraryTreeMenuItem_MouseEnter(object sender, MouseEventArgs e)
         {
-            MenuItem mi = sender as MenuItem;
-            _CurrentLibraryTreeMenuItem = mi;
+            // Hovering records nothing, so a menu dismissed with Escape runs nothing.
         }
 
         /// <summary>
@@ -2508,8 +2507,8 @@ namespace WinLibrarian
             }
         }
         /// <summary>
-        /// Tree commands run after the menu closes, using the last item clicked or hovered. Leaving
-        /// an item clears it, so dismissing the menu by clicking outside runs nothing.
+        /// Tree commands run after the menu closes, using the item clicked. Dismissing the menu
+        /// with Escape or by clicking outside runs nothing.
         /// </summary>
         void LibraryTreeMenu_Closed(object sender, RoutedEventArgs e)
         {
@@ -3240,10 +3239,11 @@ namespace WinLibrarian
             try
             {
                 // File.Create overwrites a file of the same name left by an earlier drag.
-                FileStream sw = File.Create(folder);
-                byte[] bytes = _ControlApp.GetSysExRawDataFromPatchList(plist);
-                sw.Write(bytes, 0, bytes.Length);
-                sw.Close();
+                using (FileStream sw = File.Create(folder))
+                {
+                    byte[] bytes = _ControlApp.GetSysExRawDataFromPatchList(plist);
+                    sw.Write(bytes, 0, bytes.Length);
+                }
                 _lastFileDragged = folder;
             }
             catch (NotImplementedException )

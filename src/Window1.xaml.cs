@@ -1629,7 +1629,7 @@ namespace WinLibrarian
 			EnableListMenuItem(LibraryListMenu, ListMenuId.Cut, _ControlApp.CanCutSelectedPatches() &  not_locked);
 
 			bool locate_en = false;
-			if (SelItemCount == 1 && !node.IsTerminal) // ignore current asset...
+			if (SelItemCount == 1 && node != null && !node.IsTerminal) // ignore current asset...
 			{
 				Patch sel = LibraryListView.SelectedItem as Patch;
 				if (!_ControlApp.FindAssetByTag(sel.ParentId).Equals(node))
@@ -1640,9 +1640,9 @@ namespace WinLibrarian
 			EnableListMenuItem(LibraryListMenu, ListMenuId.Locate, locate_en);
 			EnableListMenuItem(LibraryListMenu, ListMenuId.Rename, _ControlApp.CanModifySelectedPatches() &  not_locked);
 			EnableListMenuItem(LibraryListMenu, ListMenuId.Paste, _ControlApp.CanPasteSelection() &  not_locked);
-			EnableListMenuItem(LibraryListMenu, ListMenuId.Grab, (node.CanModifyContents && LibraryListView.SelectedItems.Count < 2 && _ControlApp.IsConnectedToDevice()) & not_locked);
+			EnableListMenuItem(LibraryListMenu, ListMenuId.Grab, (node != null && node.CanModifyContents && LibraryListView.SelectedItems.Count < 2 && _ControlApp.IsConnectedToDevice()) & not_locked);
 			EnableListMenuItem(LibraryListMenu, ListMenuId.ExportSysex, (SelItemCount > 0) &  not_locked);
-			EnableListMenuItem(LibraryListMenu, ListMenuId.ImportSysex, node.CanAddContents &  not_locked);
+			EnableListMenuItem(LibraryListMenu, ListMenuId.ImportSysex, node != null && node.CanAddContents &  not_locked);
 
 			e.Handled = true;
 		}
@@ -2623,6 +2623,7 @@ namespace WinLibrarian
 					_ControlApp.RenameNode(node, _current_tree_edit_item.EditText);
 				}
 				_tree_edit_in_progress = false;
+				_current_tree_edit_item = null;
 			}
 		}
 
@@ -2675,7 +2676,9 @@ namespace WinLibrarian
 			// Note that we cannot use SelectedItem binding due to the TreeView design, and we want the asset node to
 			// encapsulate most of the functionality of passing context to the application here to select, load, refresh, clear, save.
 			// all in all, it means rather less manipulation of the view from the app as well...
-			_ControlApp.TreeSelectionChanged((uint)(Item.Tag));
+			// A cleared selection selects no asset.
+			if (Item != null)
+				_ControlApp.TreeSelectionChanged((uint)(Item.Tag));
 			UpdateMenuStates();
 		}
 
@@ -2762,8 +2765,7 @@ namespace WinLibrarian
 
 		private void LibraryTreeMenuItem_MouseEnter(object sender, MouseEventArgs e)
 		{
-			MenuItem mi = sender as MenuItem;
-			_CurrentLibraryTreeMenuItem = mi;
+			// Hovering records nothing, so a menu dismissed with Escape runs nothing.
 		}
 
 
@@ -2819,7 +2821,7 @@ namespace WinLibrarian
 
 		private void LibraryTreeMenu_Closed(object sender, RoutedEventArgs e)
 		{
-			// Runs the action for the item recorded by click or hover. The parent Send to Synth
+			// Runs the action for the item recorded by click. The parent Send to Synth
 			// item carries SendToDevice and falls to default, so only a bank entry sends.
 			MenuItem mi = _CurrentLibraryTreeMenuItem;
 			if (mi != null)
@@ -3562,10 +3564,11 @@ namespace WinLibrarian
 			}
 			try
 			{
-				FileStream fs = File.Create(FilePath);
-				byte[] SysexData = _ControlApp.GetSysExRawDataFromPatchList(plist);
-				fs.Write(SysexData, 0, SysexData.Length);
-				fs.Close();
+				using (FileStream fs = File.Create(FilePath))
+				{
+					byte[] SysexData = _ControlApp.GetSysExRawDataFromPatchList(plist);
+					fs.Write(SysexData, 0, SysexData.Length);
+				}
 				_lastFileDragged = FilePath;
 			}
 			catch (System.NotImplementedException)

@@ -977,12 +977,13 @@ namespace WinLibrarian
 	public class HelpDisplay
 	{
 		/// <summary>
-		/// Only the banner is applied, as the title.
+		/// The banner is applied as the title and the text as the help.
 		/// </summary>
 		public HelpDisplay(string banner, string text) 
 		{
 			HelpWin helper = HelpWin.Get();
 			helper.Title = banner;
+			helper.HelpTextBox.Text = text;
 			helper.Show();
 		}
 	}
