@@ -1252,8 +1252,8 @@ namespace WinLibrarian
             string bchar = "xABCD";
             if (bank != null)
             {
-                bool isaced = COpCheck.CheckFlashWriteOperation("SendBank",true);
-                if (isaced == false)
+                bool allowed = COpCheck.CheckFlashWriteOperation("SendBank",true);
+                if (allowed == false)
                 {
                     return;
                 }

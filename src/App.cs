@@ -441,13 +441,12 @@ namespace WinLibrarian
         {
             string file_name = "";
 
-            AssetCollection lds = _LibDataset;
             AssetNode node = null;
             AssetNode parent = null;
 
             if (it != null)
             {
-                node = lds.FindAssetNodeById((UInt32)it.Tag);
+                node = _LibDataset.FindAssetNodeById((UInt32)it.Tag);
                 parent = node.Parent;
             }
             if (parent != null)
@@ -531,13 +530,12 @@ namespace WinLibrarian
 		//
 		public void SendBankToDevice(int bankno)
 		{
-			AssetCollection lds = _LibDataset;
-			IconTreeViewItem it = lds.VisualTree.SelectedItem as IconTreeViewItem;
+			IconTreeViewItem it = _LibDataset.VisualTree.SelectedItem as IconTreeViewItem;
 			AssetNode node = null;
 
 			if ( it != null )
 			{
-				node = lds.FindAssetNodeById ( (UInt32)it.Tag );
+				node = _LibDataset.FindAssetNodeById ( (UInt32)it.Tag );
 			}
 
 			if ( it != null && node != null && node is BankNode )
@@ -1027,7 +1025,7 @@ private FuState _FU_State = FuState.Start;
             _ForcedShutdown = true;
 
             // Read data
-            IntPtr dev_notify_func_ptr;
+            IntPtr func_ptr;
             try
             {
                 string da_path = GetAppDataPath();
@@ -1063,22 +1061,22 @@ private FuState _FU_State = FuState.Start;
             // Interop
             _InteropDevice = CInteropAccessor.Get();
             _DevNotifyHook = new DeviceNotifyDelegate(DeviceNotificationReceived);
-            dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevNotifyHook);
-            _InteropDevice.RegisterDeviceNotificationCallback(dev_notify_func_ptr);
+            func_ptr = Marshal.GetFunctionPointerForDelegate(_DevNotifyHook);
+            _InteropDevice.RegisterDeviceNotificationCallback(func_ptr);
 
             _DevStatusHook = new DeviceStatusDelegate(DeviceStatusReceived);
-            dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevStatusHook);
-            _InteropDevice.RegisterStatusChangedCallback(dev_notify_func_ptr);
+            func_ptr = Marshal.GetFunctionPointerForDelegate(_DevStatusHook);
+            _InteropDevice.RegisterStatusChangedCallback(func_ptr);
 
             _DevAssetReceivedHook = new DeviceAssetReceivedDelegate(DeviceAssetReceived);
             _DevChecksumReceivedHook = new DeviceChecksumReceivedDelegate(DeviceChecksumReceived);
             
             // These callback functions must be registered
-            dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevAssetReceivedHook);
-            _InteropDevice.RegisterAssetReceivedCallback(dev_notify_func_ptr);            
+            func_ptr = Marshal.GetFunctionPointerForDelegate(_DevAssetReceivedHook);
+            _InteropDevice.RegisterAssetReceivedCallback(func_ptr);            
 
-            dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevChecksumReceivedHook);
-            _InteropDevice.RegisterChecksumReceivedCallback(dev_notify_func_ptr);
+            func_ptr = Marshal.GetFunctionPointerForDelegate(_DevChecksumReceivedHook);
+            _InteropDevice.RegisterChecksumReceivedCallback(func_ptr);
 
             _FU_PreviousState = FuState.NoState;
             _FU_State = FuState.Initialising;
@@ -1099,8 +1097,8 @@ private FuState _FU_State = FuState.Start;
         {
             // Connection and protection flags from before the queue is drained. They are compared
             // afterwards, so the status text is rewritten only when one of them changed.
-            bool c0 = _FU_DeviceConnected;
-            bool c1 = _FU_DeviceProtected;
+            bool was_connected = _FU_DeviceConnected;
+            bool was_protected = _FU_DeviceProtected;
 
             while (_EventsFromDevice.Count > 0)
             {
@@ -1131,7 +1129,7 @@ private FuState _FU_State = FuState.Start;
                 }
             }
             // Detect external change
-            if (c0 != _FU_DeviceConnected || c1 != _FU_DeviceProtected)
+            if (was_connected != _FU_DeviceConnected || was_protected != _FU_DeviceProtected)
             {
                 if (!_FU_DeviceConnected)
                 {
@@ -1485,7 +1483,7 @@ private FuState _FU_State = FuState.Start;
             // The state is captured before its handler runs, then stored in _FU_PreviousState. On
             // the next tick each handler compares that with its own state, so entry work such as
             // texts, colours and timers runs only on the first tick after a change.
-            FuState _FU_LoopState = _FU_State;
+            FuState loop_state = _FU_State;
             switch (_FU_State)
             {
                 case FuState.Initialising:
@@ -1529,7 +1527,7 @@ private FuState _FU_State = FuState.Start;
                     break;
             }
 
-            _FU_PreviousState = _FU_LoopState;
+            _FU_PreviousState = loop_state;
 
             if (_FU_State == FuState.Quit)
             {
@@ -1703,7 +1701,7 @@ private FuState _FU_State = FuState.Start;
         {
 
             // Need the factory data
-            List<AssetNode> _FactoryBankList = new List<AssetNode>();
+            List<AssetNode> factory_banks = new List<AssetNode>();
 
             int copy_count = 0;
 
@@ -1716,7 +1714,7 @@ private FuState _FU_State = FuState.Start;
                     {
                         _LibDataset.PadBankWithNullPatches ( fac_bank );
                         _LibDataset.TruncateToMaxBankSize ( fac_bank );
-                        _FactoryBankList.Add(fac_bank);
+                        factory_banks.Add(fac_bank);
                         fac_bank = fac_bank.Sibling;
                         copy_count++;
                     }
@@ -1732,7 +1730,7 @@ private FuState _FU_State = FuState.Start;
             }
 
             if ( _LibDataset.DeviceBankNodes.Count != Glob.Get().NumBanksPerDevice ||
-                _FactoryBankList.Count != Glob.Get().NumBanksPerDevice ) 
+                factory_banks.Count != Glob.Get().NumBanksPerDevice ) 
             {
                 throw new Exception("internal data setup error");
             }
@@ -1743,7 +1741,7 @@ private FuState _FU_State = FuState.Start;
                 _LibDataset.DeviceBankNodes[i].Patches.Clear();
 
 				int rewrite_prognumber = 0;
-				foreach ( Patch p in _FactoryBankList[i].Patches )
+				foreach ( Patch p in factory_banks[i].Patches )
                 {
 					// Achieve in memory conversion for connection to device
 					p.SetActualBanknoAndPrognoInSysex ( i + 1, rewrite_prognumber );
@@ -1914,7 +1912,7 @@ private FuState _FU_State = FuState.Start;
 
 			// Windows navigation
 			win1.SetDeviceConnectionStatus ( DevConStat.Connecting );
-			ListBox lv = win1.FindName ( "LibraryListView" ) as ListView;
+			ListView lv = win1.FindName ( "LibraryListView" ) as ListView;
 
 			// Create an empty list data source (maintain state independent of
 			// tree selection)
@@ -1924,7 +1922,7 @@ private FuState _FU_State = FuState.Start;
 			// Create an empty asset dataset
 			_LibDataset = new AssetCollection ();
 			_LibDataset.Assets = list;
-			_LibDataset.VisualList = lv as ListView;
+			_LibDataset.VisualList = lv;
 			_LibDataset.VisualTree = win1.FindName ( "LibraryTreeView" ) as TreeView;
 			_LibDataset.CurrentAssetNode = null;
 			_LibDataset.AssetTree = null;
@@ -1975,14 +1973,14 @@ private FuState _FU_State = FuState.Start;
             if ( _InteropDevice != null )
 			{
 				// This test harness should work with or without device connection
-				IntPtr dev_notify_func_ptr;
+				IntPtr func_ptr;
 				_DevNotifyHook = new DeviceNotifyDelegate ( DeviceNotificationReceived );
-				dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate ( _DevNotifyHook );
-				_InteropDevice.RegisterDeviceNotificationCallback ( dev_notify_func_ptr );
+				func_ptr = Marshal.GetFunctionPointerForDelegate ( _DevNotifyHook );
+				_InteropDevice.RegisterDeviceNotificationCallback ( func_ptr );
 
                 _DevStatusHook = new DeviceStatusDelegate(DeviceStatusReceived);
-                dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevStatusHook);
-                _InteropDevice.RegisterStatusChangedCallback(dev_notify_func_ptr);
+                func_ptr = Marshal.GetFunctionPointerForDelegate(_DevStatusHook);
+                _InteropDevice.RegisterStatusChangedCallback(func_ptr);
                 
 				_DevAssetReceivedHook = new DeviceAssetReceivedDelegate ( DeviceAssetReceived );
 				_DevChecksumReceivedHook = new DeviceChecksumReceivedDelegate ( DeviceChecksumReceived );
@@ -1991,20 +1989,20 @@ private FuState _FU_State = FuState.Start;
                 _DevInternalErrorHook = new InteropInternalErrorDelegate(InteropError);
 
                 // These callback functions must be registered
-                dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate ( _DevAssetReceivedHook );
-				_InteropDevice.RegisterAssetReceivedCallback ( dev_notify_func_ptr );
+                func_ptr = Marshal.GetFunctionPointerForDelegate ( _DevAssetReceivedHook );
+				_InteropDevice.RegisterAssetReceivedCallback ( func_ptr );
 
-				dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate ( _DevChecksumReceivedHook );
-				_InteropDevice.RegisterChecksumReceivedCallback ( dev_notify_func_ptr );
+				func_ptr = Marshal.GetFunctionPointerForDelegate ( _DevChecksumReceivedHook );
+				_InteropDevice.RegisterChecksumReceivedCallback ( func_ptr );
 
-                dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevProgChangedHook);
-                _InteropDevice.RegisterProgChangedCallback(dev_notify_func_ptr);
+                func_ptr = Marshal.GetFunctionPointerForDelegate(_DevProgChangedHook);
+                _InteropDevice.RegisterProgChangedCallback(func_ptr);
 
-                dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevBankChangedHook);
-                _InteropDevice.RegisterBankChangedCallback(dev_notify_func_ptr);
+                func_ptr = Marshal.GetFunctionPointerForDelegate(_DevBankChangedHook);
+                _InteropDevice.RegisterBankChangedCallback(func_ptr);
 
-                dev_notify_func_ptr = Marshal.GetFunctionPointerForDelegate(_DevInternalErrorHook);
-                _InteropDevice.RegisterInternalErrorCallback(dev_notify_func_ptr);
+                func_ptr = Marshal.GetFunctionPointerForDelegate(_DevInternalErrorHook);
+                _InteropDevice.RegisterInternalErrorCallback(func_ptr);
 
                 RegisterMessageRelayHook();
 			}
@@ -2029,7 +2027,7 @@ private FuState _FU_State = FuState.Start;
 			}
 			else
 			{
-				(MainWindow as Window1).SetDeviceConnectionStatus ( DevConStat.Disconnected );
+				win1.SetDeviceConnectionStatus ( DevConStat.Disconnected );
 				win1.SetGrabButtonEnable ( false );
 				win1.EnableBlankButton ( false );
 			}
@@ -2188,11 +2186,9 @@ private FuState _FU_State = FuState.Start;
 
         public void CheckDriverEvents()
         {
-            int something_changed = 0;
-
             CheckInteropErrors ();
             CheckDeviceNotifications();
-			something_changed += CheckSysexArrivals();
+			CheckSysexArrivals();
             CheckChecksumArrivals();
             CheckPatchSelectorEvents();
         }
@@ -2341,11 +2337,10 @@ private FuState _FU_State = FuState.Start;
         public string GenerateSysexFileNameFromSelection()
         {
             string file_name = "";
-            AssetCollection lds = _LibDataset;
-            List<Patch> plist = lds.GetSelectedPatchList();
+            List<Patch> plist = _LibDataset.GetSelectedPatchList();
             if (plist != null && plist.Count > 0)
             {
-                AssetNode node = lds.CurrentAssetNode;
+                AssetNode node = _LibDataset.CurrentAssetNode;
                 int sel = plist.Count;
 
                 file_name = node.Name + "_";
@@ -2499,13 +2494,11 @@ private FuState _FU_State = FuState.Start;
 			if ( !MainWindow.IsActive )
 				MainWindow.Activate ();
 
-            AssetCollection lds = _LibDataset;
-            ListView lst_view = lds.VisualList;
             PatchReceivedDialog prd = new PatchReceivedDialog();
 
             // Overwrite is offered only when exactly one patch is selected and its parent can be
             // modified or is a grab node.
-            bool one_selected = lst_view.SelectedItems.Count == 1;
+            bool one_selected = _LibDataset.VisualList.SelectedItems.Count == 1;
 
 			if ( one_selected )
 			{
@@ -2520,8 +2513,8 @@ private FuState _FU_State = FuState.Start;
                 case ChoiceDialog.GrabAction.AddToDefaultLocation:
                     {
                         plink = Patch.CreateFromSysex(ref sysex);
-						AssetNode ng = _LibDataset.DefaultGrabFolder;
-						_CommandStack.ExecuteCommand ( new ComAddPatchToFolder ( ref _LibDataset, ref plink, ref ng ) );
+						AssetNode grab_folder = _LibDataset.DefaultGrabFolder;
+						_CommandStack.ExecuteCommand ( new ComAddPatchToFolder ( ref _LibDataset, ref plink, ref grab_folder ) );
 					}
 					break;
                 case ChoiceDialog.GrabAction.OverwriteSelected:
@@ -2895,10 +2888,9 @@ private FuState _FU_State = FuState.Start;
 		public static string ReplaceBothersInString ( string src, string bothers, string replacement )
 		{
 			StringBuilder sb = new StringBuilder ();
-			string s = src;
-			for ( int i = 0; i < s.Length; i++ )
+			for ( int i = 0; i < src.Length; i++ )
 			{
-				char ch = s[i];
+				char ch = src[i];
 				if ( bothers.IndexOf ( ch ) < 0 )  // char not present in bothersome string
 				{
 					sb.Append ( ch );
