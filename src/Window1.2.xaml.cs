@@ -164,7 +164,7 @@ namespace WinLibrarian
             // Get rid of "busy:"
             DevConStat busy = (DevConStat)DevStatusDisplay.Tag;
             busy &= ~DevConStat.Busy;
-            DevStatusDisplay.Content = SetDevConText(busy);
+            DevStatusDisplay.Content = GetDevConText(busy);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace WinLibrarian
         #endregion
 
         #region Status / Dev Connection Display
-        string SetDevConText(DevConStat stat)
+        string GetDevConText(DevConStat stat)
         {
 
             string text = "";
@@ -236,7 +236,7 @@ namespace WinLibrarian
 
         public void SetDeviceConnectionStatus(DevConStat status)
         {
-            string text = SetDevConText(status);
+            string text = GetDevConText(status);
 
             if ((status & DevConStat.Busy) != 0)
             {
@@ -260,7 +260,7 @@ namespace WinLibrarian
             // and the stored Tag is left unchanged.
             DevConStat busy = (DevConStat)DevStatusDisplay.Tag;
             busy |= DevConStat.Busy;
-            DevStatusDisplay.Content = SetDevConText(busy);
+            DevStatusDisplay.Content = GetDevConText(busy);
             CreateBusyIndicator();
         }
 

@@ -150,7 +150,7 @@ namespace WinLibrarian
 			// kept.
 			DevConStat stat = (DevConStat)DevStatusDisplay.Tag;
 			stat = stat & ~DevConStat.Busy;
-			DevStatusDisplay.Content = SetDevConText(stat);
+			DevStatusDisplay.Content = GetDevConText(stat);
 		}
 
 
@@ -196,7 +196,7 @@ namespace WinLibrarian
 		/// gives "Connected (Protected):Busy". With no connection bit set, only the suffixes
 		/// remain, or an empty string.
 		/// </summary>
-		private String SetDevConText(DevConStat stat)
+		private String GetDevConText(DevConStat stat)
 		{
 			string cstr = "";
 			if ((stat & DevConStat.Connecting) != 0)
@@ -230,7 +230,7 @@ namespace WinLibrarian
 		/// </summary>
 		public void SetDeviceConnectionStatus(DevConStat status)
 		{
-			string ctx = SetDevConText(status);
+			string ctx = GetDevConText(status);
 
 			if ((status & DevConStat.Busy) != 0)
 			{
@@ -254,7 +254,7 @@ namespace WinLibrarian
 		{
 			DevConStat stat = (DevConStat)DevStatusDisplay.Tag;
 			stat = stat | DevConStat.Busy;
-			DevStatusDisplay.Content = SetDevConText(stat);
+			DevStatusDisplay.Content = GetDevConText(stat);
 			CreateBusyIndicator();
 		}
 
@@ -366,22 +366,22 @@ namespace WinLibrarian
 		/// </summary>
 		private void UpdateMenuStates()
 		{
-			bool comt = !_ControlApp.ComThreadActive;
-			UndoRibbonButton.IsEnabled = comt && _ControlApp.CanUndo;
+			bool comms_idle = !_ControlApp.ComThreadActive;
+			UndoRibbonButton.IsEnabled = comms_idle && _ControlApp.CanUndo;
 			if (UndoRibbonButton.IsEnabled)
 			{
 				UndoRibbonButton.ToolTip = "Undo " + _ControlApp.NextUndoString;
 			}
-			RedoRibbonButton.IsEnabled = comt && _ControlApp.CanRedo;
+			RedoRibbonButton.IsEnabled = comms_idle && _ControlApp.CanRedo;
 			if (RedoRibbonButton.IsEnabled)
 			{
 				RedoRibbonButton.ToolTip = "Redo " + _ControlApp.NextRedoString;
 			}
-			CutRibbonButton.IsEnabled = comt && _ControlApp.CanCopySelection();
-			PasteRibbonButton.IsEnabled = comt && _ControlApp.CanPasteSelection();
+			CutRibbonButton.IsEnabled = comms_idle && _ControlApp.CanCopySelection();
+			PasteRibbonButton.IsEnabled = comms_idle && _ControlApp.CanPasteSelection();
 			CopyRibbonButton.IsEnabled = _ControlApp.CanCopySelection();
-			DeleteRibbonButton.IsEnabled = comt && _ControlApp.CanDeleteSelection();
-			blankButton.IsEnabled = comt;
+			DeleteRibbonButton.IsEnabled = comms_idle && _ControlApp.CanDeleteSelection();
+			blankButton.IsEnabled = comms_idle;
 			UpdateUpDownGrabButtonState();
 		}
 
@@ -827,11 +827,11 @@ namespace WinLibrarian
 		private void ShowVersionDialogue()
 		{
 			var vs = Glob.Get().WinLibVersionString;
-			var Strings = vs.Split(new char[] { ' ', '\t' });
+			var tokens = vs.Split(new char[] { ' ', '\t' });
 
 			MessageBox.Show(
-				" Revision (min): " + Strings[2] + "\n"
-				+ " Date: " + Strings[3] + " " + Strings[4]
+				" Revision (min): " + tokens[2] + "\n"
+				+ " Date: " + tokens[3] + " " + tokens[4]
 			);
 		}
 
@@ -876,7 +876,7 @@ namespace WinLibrarian
 				bool list = false;
 				bool tree = false;
 				// C, X and V follow the rules of the ribbon's Copy, Cut and Paste buttons.
-				bool comt = !_ControlApp.ComThreadActive;
+				bool comms_idle = !_ControlApp.ComThreadActive;
 				if (ListViewHasFocus())
 				{
 					list = true;
@@ -911,11 +911,11 @@ namespace WinLibrarian
 					break;
 				// Unlike the ribbon Paste, Ctrl+V passes true whichever control has focus.
 				case Key.V:
-					if (comt && _ControlApp.CanPasteSelection())
+					if (comms_idle && _ControlApp.CanPasteSelection())
 						_ControlApp.Paste(true);	// target selected library member
 					break;
 				case Key.X:
-					if (!comt || !_ControlApp.CanCopySelection())
+					if (!comms_idle || !_ControlApp.CanCopySelection())
 						break;
 					if (tree) // if tree has focus, cut tree item
 					{
@@ -1358,7 +1358,7 @@ namespace WinLibrarian
 				TextBox tbox = g.Children[1] as TextBox;
 				if ((tb != null) && (tbox != null))
 				{
-					StartTextEditing((TextBlock)(g.Children[0]), (TextBox)(g.Children[1]));
+					StartTextEditing(tb, tbox);
 				}
 			}
 		}
@@ -1436,8 +1436,8 @@ namespace WinLibrarian
 		{
 			if (LibraryListView.SelectedItems.Count == 1)
 			{
-				var P = LibraryListView.SelectedItem as Patch;
-				_ControlApp.ListenToPatch(ref P);
+				Patch p = LibraryListView.SelectedItem as Patch;
+				_ControlApp.ListenToPatch(ref p);
 			}
 		}
 
@@ -1464,10 +1464,10 @@ namespace WinLibrarian
 			bool doCheck = true;
 			int target = 0;
 			bool doTransaction = false;
-			var Pat = LibraryListView.SelectedItem as Patch;
-			if (Pat != null)
+			Patch patch = LibraryListView.SelectedItem as Patch;
+			if (patch != null)
 			{
-				doCheck = _ControlApp.FindAssetByTag(Pat.ParentId) is DeviceNode;
+				doCheck = _ControlApp.FindAssetByTag(patch.ParentId) is DeviceNode;
 				target = LibraryListView.SelectedIndex;
 				if (target < 1)
 				{
@@ -1967,10 +1967,10 @@ namespace WinLibrarian
 			// selection survives for a drag. ListView_PreviewMouseUp then narrows it to the
 			// clicked row on release. A Ctrl press is always marked handled, and the toggle is
 			// done on release.
-			var ListView = sender as ListView;
-			if ((ListView != null) && (Keyboard.Modifiers == ModifierKeys.None))
+			var view = sender as ListView;
+			if ((view != null) && (Keyboard.Modifiers == ModifierKeys.None))
 			{
-				if (ListView.SelectedItems.Count > 1)
+				if (view.SelectedItems.Count > 1)
 				{
 					// Find the item under the mouse-point.
 					ListViewItem li = FindFirstAncestorOfType<ListViewItem>((DependencyObject)e.OriginalSource);
@@ -1989,8 +1989,8 @@ namespace WinLibrarian
 
 		private void ListView_PreviewMouseUp(object sender, MouseButtonEventArgs e)
 		{
-			var ListView = sender as ListView;
-			if (ListView == null)
+			var view = sender as ListView;
+			if (view == null)
 			{
 				return;
 			}
@@ -2001,7 +2001,7 @@ namespace WinLibrarian
 				return;
 			}
 
-			var p = ListView.ItemContainerGenerator.ItemFromContainer(li) as Patch;
+			var p = view.ItemContainerGenerator.ItemFromContainer(li) as Patch;
 			if (p == null)
 			{
 				return;
@@ -2009,22 +2009,22 @@ namespace WinLibrarian
 
 			if (Keyboard.Modifiers == ModifierKeys.None)
 			{
-				if (ListView.SelectedItems.Count > 1)
+				if (view.SelectedItems.Count > 1)
 				{
-					ListView.SelectedItems.Clear();
-					ListView.SelectedItem = p;
+					view.SelectedItems.Clear();
+					view.SelectedItem = p;
 				}
 			}
 			else if ((Keyboard.Modifiers == ModifierKeys.Control) && (e.LeftButton == MouseButtonState.Released))
 			{
 				// Ctrl-click toggles the clicked patch in or out of the selection.
-				if (ListView.SelectedItems.Contains(p))
+				if (view.SelectedItems.Contains(p))
 				{
-					ListView.SelectedItems.Remove(p);
+					view.SelectedItems.Remove(p);
 				}
 				else
 				{
-					ListView.SelectedItems.Add(p);
+					view.SelectedItems.Add(p);
 				}
 			}
 		}
@@ -2091,7 +2091,7 @@ namespace WinLibrarian
 						// DoDragDrop blocks until the drop completes or is cancelled, so the
 						// in-progress flag and adorner removal bracket the whole drag. The source
 						// folder is cleared in finally.
-						DragDropEffects finaleffect = DragDrop.DoDragDrop(item, data, mode);
+						DragDrop.DoDragDrop(item, data, mode);
 						_DragInProgress = false;
 						RemoveListViewDragAdorner();
 					}
@@ -2127,7 +2127,6 @@ namespace WinLibrarian
 			}
 			else if (e.Data.GetDataPresent("AssetNode"))
 			{
-				object pl = e.Data.GetData("AssetNode");
 				return; // nothing to do here...
 			}
 			else if (e.Data.GetDataPresent("FileDrop"))
@@ -2141,22 +2140,22 @@ namespace WinLibrarian
 					// is this a midi file?
 					if (n.EndsWith(".syx"))
 					{
-						List<Patch> Pl;
-						if (_ControlApp.GetPatchListFromSysExFile(n, out Pl) && (Pl.Count > 0))
+						List<Patch> plist;
+						if (_ControlApp.GetPatchListFromSysExFile(n, out plist) && (plist.Count > 0))
 						{
 							int i = GetListIndex(e.GetPosition);
-							_ControlApp.DropSysexPatches(i, ref Pl, 0);
+							_ControlApp.DropSysexPatches(i, ref plist, 0);
 						}
 					}
 					// SLDataManager has been extended to read XML files as well as Zip files,
 					else if (n.EndsWith(".nun"))
 					{
-						List<Patch> Pl = SLDataManager.GetPatchesFromXmlFile(n);
-						if (Pl.Count > 0)
+						List<Patch> plist = SLDataManager.GetPatchesFromXmlFile(n);
+						if (plist.Count > 0)
 						{
-							foreach (Patch P in Pl)
+							foreach (Patch p in plist)
 							{
-								_ControlApp.AddAssetToAssetList(null, P);
+								_ControlApp.AddAssetToAssetList(null, p);
 							}
 						}
 					}
@@ -2176,15 +2175,15 @@ namespace WinLibrarian
 		{
 			// z-order is such that we don't need to check row, column coordinates
 			Point p = e.GetPosition(LibraryListView);
-			double Height = LibraryListView.RenderSize.Height;
-			int Off = 0;
-			if (p.Y > (Height - 5))
+			double height = LibraryListView.RenderSize.Height;
+			int offset = 0;
+			if (p.Y > (height - 5))
 			{
-				Off = 1;
+				offset = 1;
 			}
 			else if (p.Y < 30)
 			{
-				Off = -1;
+				offset = -1;
 			}
 			else
 			{
@@ -2194,7 +2193,7 @@ namespace WinLibrarian
 			int i = GetListIndex(e.GetPosition);
 			if (i >= 0)
 			{
-				i += Off;
+				i += offset;
 				if ((i >= 0) && (i < LibraryListView.Items.Count))
 				{
 					// indices are contiguous since we're using the list view item, and not a container which holds 3 of them
@@ -2508,9 +2507,8 @@ namespace WinLibrarian
 			// add an overlay which attracts/repels according to context
 			if (ldm != ListDropMode.None)
 			{
-				//Get the adorner layer and index of the list item at the drop position
+				//Get the adorner layer
 				AdornerLayer layer = AdornerLayer.GetAdornerLayer(LibraryListView);
-				GetListIndex(e.GetPosition);
 				Point Pos;
 				double Y, H;
 				switch (ldm)
@@ -2635,12 +2633,12 @@ namespace WinLibrarian
 		public void TreeEditCallback(object sender, IconTreeViewItem.TreeEditArg arg)
 		{
 			// item being edited
-			IconTreeViewItem Item = sender as IconTreeViewItem;
+			IconTreeViewItem item = sender as IconTreeViewItem;
 
 			if (arg == IconTreeViewItem.TreeEditArg.Start)
 			{
 				// if we're already editing this item, leave it at that...
-				if (_tree_edit_in_progress && (_current_tree_edit_item == Item))
+				if (_tree_edit_in_progress && (_current_tree_edit_item == item))
 				{
 					return;
 				}
@@ -2650,19 +2648,19 @@ namespace WinLibrarian
 					CancelAllEdits(); // possibles: gencat and others
 				}
 				_tree_edit_in_progress = true;
-				_current_tree_edit_item = Item;
-				Item.StartEdit();
+				_current_tree_edit_item = item;
+				item.StartEdit();
 
 			}
 			else if (arg == IconTreeViewItem.TreeEditArg.End)
 			{
-				Item.EndEdit();
+				item.EndEdit();
 				_tree_edit_in_progress = false;
 				_current_tree_edit_item = null;
-				if (Item.HeaderText != Item.EditText)
+				if (item.HeaderText != item.EditText)
 				{
-					AssetNode node = _ControlApp.FindAssetByTag((uint)Item.Tag);
-					_ControlApp.RenameNode(node, Item.EditText);
+					AssetNode node = _ControlApp.FindAssetByTag((uint)item.Tag);
+					_ControlApp.RenameNode(node, item.EditText);
 				}
 			}
 		}
@@ -2672,13 +2670,13 @@ namespace WinLibrarian
 		{
 			// Each tree item's Tag holds the uint asset id that FindAssetByTag resolves, and the
 			// unboxing cast needs exactly a uint.
-			IconTreeViewItem Item = e.NewValue as IconTreeViewItem;
+			IconTreeViewItem item = e.NewValue as IconTreeViewItem;
 			// Note that we cannot use SelectedItem binding due to the TreeView design, and we want the asset node to
 			// encapsulate most of the functionality of passing context to the application here to select, load, refresh, clear, save.
 			// all in all, it means rather less manipulation of the view from the app as well...
 			// A cleared selection selects no asset.
-			if (Item != null)
-				_ControlApp.TreeSelectionChanged((uint)(Item.Tag));
+			if (item != null)
+				_ControlApp.TreeSelectionChanged((uint)(item.Tag));
 			UpdateMenuStates();
 		}
 
@@ -2888,10 +2886,10 @@ namespace WinLibrarian
 		private void TreeView_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			// select the item under the cursor before the context menu opens
-			var SelectedTreeViewItem = Mouse.DirectlyOver as UIElement;
-			if (SelectedTreeViewItem != null)
+			var over = Mouse.DirectlyOver as UIElement;
+			if (over != null)
 			{
-				IconTreeViewItem tvi = FindFirstAncestorOfType<IconTreeViewItem>(SelectedTreeViewItem);
+				IconTreeViewItem tvi = FindFirstAncestorOfType<IconTreeViewItem>(over);
 				if (tvi != null)
 				{
 					tvi.IsSelected = true;
@@ -2982,7 +2980,7 @@ namespace WinLibrarian
 				{
 					// Exceptions raised during the drag are written to the console and not
 					// rethrown.
-					DragDropEffects finaleffect = DragDrop.DoDragDrop(_TreeViewDragStartItem, data, mode);
+					DragDrop.DoDragDrop(_TreeViewDragStartItem, data, mode);
 				}
 				catch (Exception excep)
 				{
@@ -3085,20 +3083,20 @@ namespace WinLibrarian
 		{
 			// Clearing the start item means the next tree drag needs a fresh press on an item.
 			_TreeViewDragStartItem = null;
-			IconTreeViewItem Dest = FindTreeViewItemUnderMouse(LibraryTreeView.Items, new GetPositionDelegate(e.GetPosition));
-			if ((Dest == null) || _ControlApp.ComThreadActive)
+			IconTreeViewItem dest = FindTreeViewItemUnderMouse(LibraryTreeView.Items, new GetPositionDelegate(e.GetPosition));
+			if ((dest == null) || _ControlApp.ComThreadActive)
 			{
 				return;
 			}
 			if (e.Data.GetDataPresent("ListPatchItems"))
 			{
-				List<Patch> Pl = e.Data.GetData("ListPatchItems") as List<Patch>;
-				_ControlApp.DropPatchlistOnAssetNode(Pl, (uint)(Dest.Tag));
+				List<Patch> plist = e.Data.GetData("ListPatchItems") as List<Patch>;
+				_ControlApp.DropPatchlistOnAssetNode(plist, (uint)(dest.Tag));
 			}
 			else if (e.Data.GetDataPresent("AssetNode"))
 			{
 				object src = e.Data.GetData("AssetNode");
-				_ControlApp.DropNodeOnNode(src as AssetNode, (uint)(Dest.Tag));
+				_ControlApp.DropNodeOnNode(src as AssetNode, (uint)(dest.Tag));
 			}
 			else if (e.Data.GetDataPresent("FileDrop"))
 			{
@@ -3108,17 +3106,17 @@ namespace WinLibrarian
 					// is this a midi file?
 					if (n.EndsWith(".syx"))
 					{
-						List<Patch> Pl;
-						if (_ControlApp.GetPatchListFromSysExFile(n, out Pl) && (Pl.Count > 0))
+						List<Patch> plist;
+						if (_ControlApp.GetPatchListFromSysExFile(n, out plist) && (plist.Count > 0))
 						{
 							// convert the patch list and pass. The Zero is a substitute for a real closest index,
 							// which the app doesn't work out currently...
-							_ControlApp.DropSysexPatches(0, ref Pl, (uint)(Dest.Tag));
+							_ControlApp.DropSysexPatches(0, ref plist, (uint)(dest.Tag));
 						}
 					}
 					// The destination is reselected after each file, whatever its extension, so
 					// the list reloads its contents.
-					_ControlApp.TreeSelectionChanged((uint)(Dest.Tag)); // refresh...
+					_ControlApp.TreeSelectionChanged((uint)(dest.Tag)); // refresh...
 				}
 			}
 		}
@@ -3132,11 +3130,11 @@ namespace WinLibrarian
 		{
 			// suspend the control for a while, to avoid hammering
 
-			List<Button> Buts = new List<Button>();
-			Buts.Add(upButton);
-			Buts.Add(downButton);
+			List<Button> buttons = new List<Button>();
+			buttons.Add(upButton);
+			buttons.Add(downButton);
 
-			ButSuspendTimer = new ButtonSuspendTimer(ms, Buts);
+			ButSuspendTimer = new ButtonSuspendTimer(ms, buttons);
 		}
 
 
@@ -3333,15 +3331,15 @@ namespace WinLibrarian
 		private void SelectAndLoadAdjacentItem(int dir)
 		{
 			int i;
-			Patch P;
+			Patch p;
 			bool found = false;
 
 			// find current active...
 			i = 0;
 			while (!found && i < LibraryListView.Items.Count)
 			{
-				P = LibraryListView.Items[i] as Patch;
-				if (P.IsActivePatch)
+				p = LibraryListView.Items[i] as Patch;
+				if (p.IsActivePatch)
 				{
 					found = true;
 				}
@@ -3362,10 +3360,10 @@ namespace WinLibrarian
 				return;
 			}
 
-			P = LibraryListView.Items[i] as Patch;
-			LibraryListView.ScrollIntoView(P);
-			_ControlApp.SendPatchToRam(ref P, false);
-			_ControlApp.SetAsActivePatch(P);
+			p = LibraryListView.Items[i] as Patch;
+			LibraryListView.ScrollIntoView(p);
+			_ControlApp.SendPatchToRam(ref p, false);
+			_ControlApp.SetAsActivePatch(p);
 			UpdateMenuStates();
 		}
 
@@ -3459,19 +3457,18 @@ namespace WinLibrarian
 
 			while ((item == null) && (count-- > 0))
 			{
-				IconTreeViewItem Itim = start.GetItemAt(count) as IconTreeViewItem;
+				IconTreeViewItem child = start.GetItemAt(count) as IconTreeViewItem;
 
 				// Scanning is always depth first.
-				if (Itim.HasItems)
+				if (child.HasItems)
 				{
-					item = FindTreeViewItemUnderMouse(Itim.Items, getPosition);
+					item = FindTreeViewItemUnderMouse(child.Items, getPosition);
 				}
 				if (item == null)
 				{
-					UIElement uie = Itim as UIElement;
-					if (IsMouseOverTarget(uie, getPosition))
+					if (IsMouseOverTarget(child, getPosition))
 					{
-						item = Itim;
+						item = child;
 					}
 				}
 			}
@@ -3521,13 +3518,13 @@ namespace WinLibrarian
 
 		public bool TreeViewHasFocus()
 		{
-			return (FindFocusContainer() == "TreeView") ? true : false;
+			return FindFocusContainer() == "TreeView";
 		}
 
 
 		public bool ListViewHasFocus()
 		{
-			return (FindFocusContainer() == "ListView") ? true : false;
+			return FindFocusContainer() == "ListView";
 		}
 
 
