@@ -542,7 +542,7 @@ namespace WinLibrarian
             if (AssetTree.Count == 0 || VisualTree == null)
                 return;
             VisualTree.Items.Clear();
-            int DeepestNode = 0;
+            int deepest_depth = 0;
             // This tree-wide delay is overridden per item that has a tooltip.
             ToolTipService.SetInitialShowDelay(VisualTree, 5000);
             foreach (AssetNode node in AssetTree) {
@@ -555,10 +555,10 @@ namespace WinLibrarian
                     PadBankWithNullPatches(node);
                     TruncateToMaxBankSize(node);
                 }
-                if (node.Depth > DeepestNode)
-                    DeepestNode = node.Depth;
+                if (node.Depth > deepest_depth)
+                    deepest_depth = node.Depth;
             }
-            IconTreeViewItem[] lastVisNodes = new IconTreeViewItem[DeepestNode+1];
+            IconTreeViewItem[] lastVisNodes = new IconTreeViewItem[deepest_depth+1];
             int index = 0;
             while (index < AssetTree.Count) {
                 AssetNode node = AssetTree.ElementAt(index++);
@@ -714,7 +714,6 @@ namespace WinLibrarian
             // based on the path to the selected node in the AssetTree.
             // From that we create a Display path...
             List<string> AssetPath = new List<string>();
-            AssetPath.Clear();
             for (; node != null; node = node.Parent)
             {
                 AssetPath.Add(node.Name);
