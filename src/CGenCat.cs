@@ -34,16 +34,16 @@ namespace WinLibrarian
         {
             foreach (CIndexedString cis in LCIS)
             {
-                if (cis.I == index)
+                if (cis.Index == index)
                 {
-                    return cis.S;
+                    return cis.Name;
                 }
             }
             return null;
         }
 
         /// <summary>
-        /// Entries with I = 5 and 9, matching the second, give 1, not 9. Returns -1 when absent.
+        /// Entries with Index = 5 and 9, matching the second, give 1, not 9. Returns -1 when absent.
         /// </summary>
         public int DisplayIndexOf(string name)
         {
@@ -51,9 +51,9 @@ namespace WinLibrarian
 
             foreach (CIndexedString cis in LCIS)
             {
-                if (cis.S == name)
+                if (cis.Name == name)
                 {
-                    // cis.I is the device functional index.
+                    // cis.Index is the device functional index.
                     // The list index, however , is relevant here.
                     return lix;
                 }
@@ -70,9 +70,9 @@ namespace WinLibrarian
         {
             foreach (CIndexedString cis in LCIS)
             {
-                if (cis.S == name)
+                if (cis.Name == name)
                 {
-                    return cis.I;
+                    return cis.Index;
                 }
             }
             return -1;

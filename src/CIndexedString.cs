@@ -7,13 +7,13 @@ namespace WinLibrarian
         private int _index;
         private string _string;
 
-        public int I
+        public int Index
         {
             get { return _index; }
             set { _index = value; }
         }
 
-        public string S
+        public string Name
         {
             get { return _string; }
             set { _string = value; }
@@ -25,22 +25,22 @@ namespace WinLibrarian
             int ival;
             string[] splitStr = s.Split(new char[] { ' ', '\t' });
             int.TryParse(splitStr[0], out ival);
-            this.I = ival;
+            this.Index = ival;
 
-            // Example: "12 Warm Pad" gives I = 12 and S = "Warm Pad " with a trailing space. A
-            // single token leaves S null, and repeated spaces add extra spaces.
+            // Example: "12 Warm Pad" gives Index = 12 and Name = "Warm Pad " with a trailing space. A
+            // single token leaves Name null, and repeated spaces add extra spaces.
             string sans_digits = null;
             for (int i = 1; i < splitStr.Length; i++)
             {
                 sans_digits = sans_digits + splitStr[i] + " ";
             }
-            this.S = sans_digits;
+            this.Name = sans_digits;
         }
 
         public CIndexedString(int i, string s)
         {
-            this.I = i;
-            this.S = s;
+            this.Index = i;
+            this.Name = s;
         }
     }
 }

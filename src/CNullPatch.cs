@@ -68,10 +68,10 @@ namespace WinLibrarian
                     bool valid = (CInteropAccessor.Get().IsValidPatchData(data, data.Length) == 1);
                     if (valid)
                     {
-                        Patch x = Patch.CreateFromSysex(ref data);
-                        if (x != null)
+                        Patch loaded = Patch.CreateFromSysex(ref data);
+                        if (loaded != null)
                         {
-                            Set(x);
+                            Set(loaded);
                             ok = true;
                         }
                     }

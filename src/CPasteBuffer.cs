@@ -63,7 +63,7 @@ namespace WinLibrarian
         {
             get
             {
-                return (this._type == PasteType.None) || (this._pasteObject == null) ? true : false;
+                return (this._type == PasteType.None) || (this._pasteObject == null);
             }
         }
 

@@ -29,14 +29,14 @@ namespace WinLibrarian
             // Without a device the fields keep their defaults: type 1, and control, bank and
             // program 0.
             if (_IDevice != null) {
-                var x = idev.ExtractMessageControlFromAsset(sysex);
+                var packed = idev.ExtractMessageControlFromAsset(sysex);
                 // The control word packs four 7-bit fields, one per byte, from high to low: type,
                 // control, bank, program. For example, 0x01010203 gives type 1, control 1, bank 2
                 // and program 3.
-                _MsgType = (x & 0x7f000000) >> 24;
-                _Control = (x & 0x007f0000) >> 16 ;
-                _Bank    = (x & 0x00007f00) >> 8  ;
-                _Prog    = (x & 0x0000007f);
+                _MsgType = (packed & 0x7f000000) >> 24;
+                _Control = (packed & 0x007f0000) >> 16 ;
+                _Bank    = (packed & 0x00007f00) >> 8  ;
+                _Prog    = (packed & 0x0000007f);
             }
         }   // ctor
                

@@ -10,28 +10,28 @@ namespace WinLibrarian
     {
         private int _index;
         private string _string;
-        public int I { get { return _index; } set { _index = value; } }
-        public string S { get { return _string; } set { _string = value; } }
+        public int Index { get { return _index; } set { _index = value; } }
+        public string Name { get { return _string; } set { _string = value; } }
 
         public CIndexedString(string s)
         {
             int x = 0;
             string[] a = s.Split(new char[] { ' ', '\t' });
             int.TryParse(a[0], out x);
-            I = x;
+            Index = x;
             string b=null;
             for (int i = 1; i < a.Length; i++)
             {
                 b += a[i];
                 b += ' ';
             }
-            S = b;
+            Name = b;
 
 
             
         }
 
-        public CIndexedString(int i,string s) { I = i; S = s; }
+        public CIndexedString(int i,string s) { Index = i; Name = s; }
 
 
     }
@@ -45,8 +45,8 @@ namespace WinLibrarian
         public string Lookup(int index) //. expensive serial search
         {
             foreach (CIndexedString a in LCIS)
-                if (a.I == index)
-                    return a.S;
+                if (a.Index == index)
+                    return a.Name;
             return null;
         }
         /// <summary>
@@ -59,7 +59,7 @@ namespace WinLibrarian
             int i = 0;
             foreach (CIndexedString a in LCIS)
             {
-                if (a.S == name)
+                if (a.Name == name)
                     return i;
                 ++i;
             }
@@ -68,8 +68,8 @@ namespace WinLibrarian
         public int FunctionalIndexOf(string name)
         {
             foreach (CIndexedString a in LCIS)
-                if (a.S == name)
-                    return a.I;
+                if (a.Name == name)
+                    return a.Index;
             return -1;
         }
 

@@ -84,9 +84,9 @@ namespace WinLibrarian
         public static Patch Clone(Patch oldp)
         {
             Patch p = new Patch(oldp.Index, oldp.Name, oldp.GenIx, oldp.CatIx);
-            byte[] clr = new byte[oldp.RawPatch.Length];
-            oldp.RawPatch.CopyTo(clr, 0);
-            p.RawPatch = clr;
+            byte[] copy = new byte[oldp.RawPatch.Length];
+            oldp.RawPatch.CopyTo(copy, 0);
+            p.RawPatch = copy;
             p.ParentId = oldp.ParentId;
             return p;
         }
@@ -128,11 +128,11 @@ namespace WinLibrarian
         /// </summary>
         private static void SendToDevice(Patch p, Int32 bankno, Int32 progno, CSysExHelper.SysexDest dst)
         {
-            byte[] clr = new byte[p.RawPatch.Length];
-            p.RawPatch.CopyTo(clr, 0);
+            byte[] copy = new byte[p.RawPatch.Length];
+            p.RawPatch.CopyTo(copy, 0);
 
             CInteropDevice dc = CInteropAccessor.Get();
-            CSysExHelper h = new CSysExHelper(ref clr, ref dc)
+            CSysExHelper h = new CSysExHelper(ref copy, ref dc)
             {
                 BankNo = bankno,
                 ProgNo = progno
@@ -145,7 +145,7 @@ namespace WinLibrarian
             // run off the UI thread; the flag is requested before sending.
             InvokeSetDevConBusy();
             h.SetControlDataInSysex();
-            dc.SendSysexToDevice(clr);
+            dc.SendSysexToDevice(copy);
         }
 
         /// <summary>
@@ -330,8 +330,7 @@ namespace WinLibrarian
         {
             get
             {
-                UInt32 s = CInteropAccessor.Get().CalculateChecksumFromPatchSysex(RawPatch);
-                return s;
+                return CInteropAccessor.Get().CalculateChecksumFromPatchSysex(RawPatch);
             }
         }
     }

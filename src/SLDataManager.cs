@@ -290,8 +290,8 @@ namespace WinLibrarian
                         {
                             if (name_attr != null)
                             {
-                                string c1a = GetXmlAttributeValue(attrs, "Name");
-                                if (c1a != name_attr)
+                                string node_name = GetXmlAttributeValue(attrs, "Name");
+                                if (node_name != name_attr)
                                 {
                                     curr_node = ScanTreeNext(curr_node);
                                     continue;
@@ -300,8 +300,8 @@ namespace WinLibrarian
 
                             if (req_attr != null)
                             {
-                                string c2a = GetXmlAttributeValue(attrs, req_attr);
-                                if (c2a != req_val)
+                                string attr_value = GetXmlAttributeValue(attrs, req_attr);
+                                if (attr_value != req_val)
                                 {
                                     curr_node = ScanTreeNext(curr_node);
                                     continue;

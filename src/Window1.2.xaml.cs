@@ -1452,8 +1452,8 @@ namespace WinLibrarian
             foreach (CIndexedString cis in lcis)
             {
                 mi = new MenuItem();
-                mi.Header = cis.S;
-                mi.Tag = cis.I;
+                mi.Header = cis.Name;
+                mi.Tag = cis.Index;
                 mi.Click += new RoutedEventHandler(GenCatContext_Click);
                 gcmenu.Items.Add(mi);
             }

@@ -987,8 +987,8 @@ namespace WinLibrarian
 			foreach (CIndexedString cis in lcis)
 			{
 				MenuItem mi = new MenuItem();
-				mi.Header = cis.S;
-				mi.Tag = cis.I;
+				mi.Header = cis.Name;
+				mi.Tag = cis.Index;
 				mi.Click += GenCatContext_Click;
 				cm.Items.Add(mi);
 			}

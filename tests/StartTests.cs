@@ -129,8 +129,8 @@ namespace WinLibrarian.Tests
         public void IndexedStringsKeepDeviceIndexApartFromListPosition()
         {
             CIndexedString cis = new CIndexedString("12 Warm Pad");
-            Assert.Equal(12, cis.I);
-            Assert.Equal("Warm Pad ", cis.S);
+            Assert.Equal(12, cis.Index);
+            Assert.Equal("Warm Pad ", cis.Name);
 
             CGenCat list = new CGenCat { LCIS = new List<CIndexedString> { new CIndexedString("5 Pad"), new CIndexedString("9 Lead") } };
             Assert.Equal(1, list.DisplayIndexOf("Lead "));
