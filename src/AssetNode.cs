@@ -31,46 +31,42 @@ namespace WinLibrarian
         }   // SyncToDevice
        
        
-        /// <summary>
-        /// These bit tests repeat the AssetPerm values by position, so they must change together
-        /// with the enum.
-        /// </summary>
         public bool CanAddContents {
             get {
-                return ((Flags & (1<<2)) != 0);
+                return ((Flags & (ulong)AssetPerm.CanAdd) != 0);
             }
         }   // CanAddContents
        
        
         public bool CanRemoveContents {
             get {
-                return ((Flags & (1<<3)) != 0);
+                return ((Flags & (ulong)AssetPerm.CanRemove) != 0);
             }
         }   // CanRemoveContents
        
        
         public bool CanModify {
             get {
-                return ((Flags & (1<<1)) != 0);
+                return ((Flags & (ulong)AssetPerm.CanModify) != 0);
             }
         }   // CanModify
        
         public bool CanDelete {
             get {
-                return ((Flags & (1<<0)) != 0);
+                return ((Flags & (ulong)AssetPerm.CanDelete) != 0);
             }
         }   // CanDelete
        
         public bool Locked {
             get {
-                return ((Flags & (1 << 4)) != 0);
+                return ((Flags & (ulong)AssetPerm.Locked) != 0);
             }
         }   // Locked
        
        
         public bool NoCopy {
             get {
-                return (((Flags & ((ulong) 1 << 5))) != 0);
+                return ((Flags & (ulong)AssetPerm.NoCopy) != 0);
             }
         }   // NoCopy
        
@@ -87,7 +83,7 @@ namespace WinLibrarian
        
         public bool IsGrabDepot {
             get {
-                return ((Flags & ((ulong) 1 << 6)) != 0);
+                return ((Flags & (ulong)AssetPerm.Grabber) != 0);
             }
         }   // IsGrabDepot
        
@@ -164,8 +160,7 @@ namespace WinLibrarian
             {
                 flag &= ~AssetPerm.Locked;
             }
-            var newflags = (uint)flag;
-            _flags |= newflags;         // turnon given flag(s)
+            _flags |= (uint)flag;         // turnon given flag(s)
         } // SetFlag
 
         /// <summary>

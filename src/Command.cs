@@ -801,9 +801,9 @@ namespace WinLibrarian
         }
 
         /// <summary>
-        /// Describes one changed slot, where the patch from slot From goes to slot To. P2 is the
-        /// copy written on Execute, and P1 is the slot's old content restored on Undo. -1 means
-        /// unset.
+        /// Describes one changed slot, where the patch from slot From goes to slot To. Moved is
+        /// the copy written on Execute, and Previous is the slot's old content restored on Undo.
+        /// -1 means unset.
         /// </summary>
         class PatchTransform
         {
@@ -811,11 +811,11 @@ namespace WinLibrarian
             {
                 get
                 {
-                    return _i1;
+                    return _from;
                 }
                 set
                 {
-                    _i1 = value;
+                    _from = value;
                 }
             }
 
@@ -823,35 +823,35 @@ namespace WinLibrarian
             {
                 get
                 {
-                    return _i2;
+                    return _to;
                 }
                 set
                 {
-                    _i2 = value;
+                    _to = value;
                 }
             }
 
-            public Patch P1
+            public Patch Previous
             {
                 get
                 {
-                    return _p1;
+                    return _previous;
                 }
                 set
                 {
-                    _p1 = value;
+                    _previous = value;
                 }
             }
 
-            public Patch P2
+            public Patch Moved
             {
                 get
                 {
-                    return _p2;
+                    return _moved;
                 }
                 set
                 {
-                    _p2 = value;
+                    _moved = value;
                 }
             }
 
@@ -860,16 +860,16 @@ namespace WinLibrarian
 
             }
 
-            public PatchTransform (int i1, int i2)
+            public PatchTransform (int from, int to)
             {
-                From = i1;
-                To = i2;
+                From = from;
+                To = to;
             }
 
-            private int _i1 = -1;
-            private int _i2 = -1;
-            private Patch _p1;
-            private Patch _p2;
+            private int _from = -1;
+            private int _to = -1;
+            private Patch _previous;
+            private Patch _moved;
         }
 
         /// <summary>
@@ -957,10 +957,10 @@ namespace WinLibrarian
             // patches already moved.
             foreach (PatchTransform p in _Transform)
             {
-                p.P2 = Patch.Duplicate(_Target.Patches[p.From]);
-                p.P2.Index = p.To;
-                p.P1 = Patch.Duplicate(_Target.Patches[p.To]);
-                p.P2.Index = p.To;
+                p.Moved = Patch.Duplicate(_Target.Patches[p.From]);
+                p.Moved.Index = p.To;
+                p.Previous = Patch.Duplicate(_Target.Patches[p.To]);
+                p.Moved.Index = p.To;
             }
 
         }
@@ -970,12 +970,12 @@ namespace WinLibrarian
             List<uint> idlist = new List<uint>();
             foreach (PatchTransform p in _Transform)
 			{
-                _Target.Patches[p.To] = p.P2;
-                idlist.Add(p.P2.Uid);
+                _Target.Patches[p.To] = p.Moved;
+                idlist.Add(p.Moved.Uid);
                 if (_Target is DeviceNode)
                 {
                     // Device banks also get each changed slot sent to flash.
-                    Patch.SendToFlash (p.P2, _Target.GetBankno (), p.P2.Index);
+                    Patch.SendToFlash (p.Moved, _Target.GetBankno (), p.Moved.Index);
                 }
 			}
             _Dataset.Refresh ();
@@ -990,11 +990,11 @@ namespace WinLibrarian
         {
             foreach (PatchTransform p in _Transform)
             {
-                _Target.Patches[p.To] = p.P1;
+                _Target.Patches[p.To] = p.Previous;
                 if (_Target is DeviceNode)
                 {
-                    // P2.Index was set to To, so this flashes the same slot that was restored.
-                    Patch.SendToFlash (p.P1, _Target.GetBankno (), p.P2.Index);
+                    // Moved.Index was set to To, so this flashes the same slot that was restored.
+                    Patch.SendToFlash (p.Previous, _Target.GetBankno (), p.Moved.Index);
                 }
             }
             _Dataset.Refresh ();
@@ -1154,7 +1154,7 @@ namespace WinLibrarian
             _Dataset = dataset;
             _NumToCopy = NumToCopy;
             int i = _TargetIndex < 0 ? 0 : _TargetIndex;
-            int z = 0;
+            int copied = 0;
 
 
             // collect target node patches for undo
@@ -1162,7 +1162,7 @@ namespace WinLibrarian
 			{
                 foreach (Patch p in plist)
                 {
-                    if (z >= NumToCopy)
+                    if (copied >= NumToCopy)
                     {
                         break;
                     }
@@ -1173,7 +1173,7 @@ namespace WinLibrarian
                     pt.ForceUid = _Target.Patches[i].Uid;
                     _TargetRestoreList.Add (pt);
                     i++;
-                    z++;
+                    copied++;
                 }
 			}
 
@@ -1182,10 +1182,10 @@ namespace WinLibrarian
         public override void Execute()
         {
 			int i = _TargetIndex < 0 ? 0 : _TargetIndex;
-			int z = 0;
+			int copied = 0;
 			foreach(Patch p in _DropPatchList)
 			{
-                if (z >= _NumToCopy)
+                if (copied >= _NumToCopy)
 				{
                     break;
 				}
@@ -1194,7 +1194,7 @@ namespace WinLibrarian
                 Patch pc = Patch.Clone (p);
                 _ClonedIds.Add (pc.Uid);
                 _Target.AddPatchAt (pc, i++);
-                z++;
+                copied++;
 			}
             _Dataset.Refresh ();
 		}
@@ -1202,7 +1202,7 @@ namespace WinLibrarian
         public override void Undo()
         {
 			int i = _TargetIndex < 0 ? 0 : _TargetIndex;
-            int z = 0;
+            int copied = 0;
             // Bank and device targets get their saved slots back. Folder targets lose the clones
             // by Uid.
             if (_Target is BankNode || _Target is DeviceNode)
@@ -1210,7 +1210,7 @@ namespace WinLibrarian
                 foreach (Patch p in _TargetRestoreList)
 			    {
 				    _Target.AddPatchAt (p, i++);
-                    z++;
+                    copied++;
 			    }
 			}
             else
