@@ -2412,7 +2412,7 @@ namespace WinLibrarian
             LibraryTreeMenu.Closed += new RoutedEventHandler(LibraryTreeMenu_Closed);
             LibraryTreeMenu.Items.Clear();
 
-            MouseEventHandler enter = new MouseEventHandler(LibraryTreeMenuItem_MouseEnter);
+            MouseEventHandler enter = null;
             MouseEventHandler leave = new MouseEventHandler(LibraryTreeMenuItem_MouseLeave);
             RoutedEventHandler click = new RoutedEventHandler(LibraryTreeMenuItem_Click);
 
@@ -2445,11 +2445,6 @@ namespace WinLibrarian
         void LibraryTreeMenuItem_MouseLeave(object sender, MouseEventArgs e)
         {
             _CurrentLibraryTreeMenuItem = null;
-        }
-
-        void LibraryTreeMenuItem_MouseEnter(object sender, MouseEventArgs e)
-        {
-            // Hovering records nothing, so a menu dismissed with Escape runs nothing.
         }
 
         /// <summary>

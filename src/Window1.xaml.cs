@@ -2713,7 +2713,7 @@ namespace WinLibrarian
 			LibraryTreeMenu.Closed += LibraryTreeMenu_Closed;
 			LibraryTreeMenu.Items.Clear();
 
-			MouseEventHandler enter = LibraryTreeMenuItem_MouseEnter;
+			MouseEventHandler enter = null;
 			MouseEventHandler leave = LibraryTreeMenuItem_MouseLeave;
 			RoutedEventHandler click = LibraryTreeMenuItem_Click;
 
@@ -2758,12 +2758,6 @@ namespace WinLibrarian
 		private void LibraryTreeMenuItem_MouseLeave(object sender, MouseEventArgs e)
 		{
 			_CurrentLibraryTreeMenuItem = null;
-		}
-
-
-		private void LibraryTreeMenuItem_MouseEnter(object sender, MouseEventArgs e)
-		{
-			// Hovering records nothing, so a menu dismissed with Escape runs nothing.
 		}
 
 
